@@ -50,8 +50,8 @@ public static class ApuracaoMensal
         // run on an empty sequence.
         if (chaves.Count == 0) return meses;
 
-        var inicio = chaves.Min(m => new DateTime(m.Year, m.Month, 1));
-        var fim = chaves.Max(m => new DateTime(m.Year, m.Month, 1));
+        var inicio = chaves.Min(m => new DateTime(m.Item1, m.Item2, 1));
+        var fim = chaves.Max(m => new DateTime(m.Item1, m.Item2, 1));
 
         // These running balances carry across every month of the range, year boundaries included;
         // only the withheld-tax carries are reset in January.
@@ -88,7 +88,7 @@ public static class ApuracaoMensal
                 irrfFiiMeses = 0m;
             }
 
-            var chave = (mes.Year, mes.Month);
+            var chave = (Ano: mes.Year, Mes: mes.Month);
             var ap = new ApuracaoMes { Ano = mes.Year, Mes = mes.Month };
             var real = realPorMes.GetValueOrDefault(chave) ?? new List<Realizacao>();
             // A month with only withheld tax or only a movement gets TemMovimento false but still

@@ -54,7 +54,7 @@ public static class Calendario
         return s;
     }
 
-    public static bool EhDiaUtil(DateTime d, IReadOnlySet<DateTime>? extras = null)
+    public static bool EhDiaUtil(DateTime d, ISet<DateTime>? extras = null)
     {
         // The time part is dropped so a date with a time still matches holiday entries, which are
         // at midnight.
@@ -69,7 +69,7 @@ public static class Calendario
     /// Walks back from the last calendar day; with no business day in the month it would pass into
     /// the previous month.
     /// </summary>
-    public static DateTime UltimoDiaUtil(int ano, int mes, IReadOnlySet<DateTime>? extras = null)
+    public static DateTime UltimoDiaUtil(int ano, int mes, ISet<DateTime>? extras = null)
     {
         var d = new DateTime(ano, mes, DateTime.DaysInMonth(ano, mes));
         while (!EhDiaUtil(d, extras)) d = d.AddDays(-1);
@@ -77,7 +77,7 @@ public static class Calendario
     }
 
     /// <summary>Último dia útil do mês subsequente ao da operação.</summary>
-    public static DateTime VencimentoDarf(int ano, int mes, IReadOnlySet<DateTime>? extras = null)
+    public static DateTime VencimentoDarf(int ano, int mes, ISet<DateTime>? extras = null)
     {
         // Starting from day 1 before adding a month keeps a short month from changing the month.
         // Example: December 2024 gives the last business day of January 2025.

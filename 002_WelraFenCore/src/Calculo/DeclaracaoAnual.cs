@@ -92,7 +92,7 @@ public sealed class DeclaracaoAnual
                 string sd = qtdDes < 0
                     ? $"{Math.Abs(qtdDes):N0} {(tipoT == TipoAtivo.Opcao ? "opção(ões) lançada(s)" : "ação(ões) vendida(s) a descoberto")} de {t} ({nomeDes}); valor líquido recebido R$ {recebidoDes:N2}, obrigação em aberto em 31/12."
                     : $"{t} ({nomeDes}) — posição vendida encerrada durante {ano}.";
-                DeclaracaoAnual.Dividas.Add(new(Codigo: "16", Ticker: t, Descricao: sd, SituacaoAnterior: custoAbertoDes, SituacaoAtual: recebidoDes, QuantidadeAtual: qtdDes));
+                DeclaracaoAnual.Dividas.Add(new(Codigo: "16", Ticker: t, Discriminacao: sd, SituacaoAnterior: custoAbertoDes, SituacaoAtual: recebidoDes, Quantidade: qtdDes));
                 // Short sides are cleared after the debt line so they never also appear as assets;
                 // a ticker short on both sides yields no asset line.
                 if ((pd?.Quantidade ?? 0) < 0) { pd = null; }

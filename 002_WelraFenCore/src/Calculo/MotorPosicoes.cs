@@ -18,7 +18,7 @@ public sealed class MotorPosicoes
     public static ResultadoMotor Processar(DadosCarteira d) => new MotorPosicoes(d).Executar();
 
     private TipoAtivo Tipo(string ticker) =>
-        _d.Ativos.TryGetValue(ticker, out var a) && a.Tipo != TipoAtivo.Desconhecido ? a.Tipo : Tickers.ClassificarPeloCodigo(ticker);
+        _d.Ativos.TryGetValue(ticker, out var a) && a.Tipo != TipoAtivo.Indefinido ? a.Tipo : Tickers.ClassificarPeloCodigo(ticker);
 
     private Pos P(string ticker)
     {
@@ -45,7 +45,7 @@ public sealed class MotorPosicoes
         // The warning fires once per distinct ticker. Unknown types fall back to stock handling,
         // which affects the monthly sales sum and the exemption checks.
         foreach (var t in ops.Select(o => o.Ticker).Distinct())
-            if (Tipo(t) == TipoAtivo.Desconhecido)
+            if (Tipo(t) == TipoAtivo.Indefinido)
                 Avisar(null, t, "Tipo do ativo não definido (FII, ETF ou Unit?). Classifique em Ativos — até lá é tratado como ação.", true);
 
         // pontos de avaliação (dias com algo relevante)

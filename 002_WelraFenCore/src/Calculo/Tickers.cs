@@ -8,13 +8,16 @@ namespace WelraFen.Core.Calculo;
 public static partial class Tickers
 {
     // A..L para calls do 1º ao 12º mês e M..X para puts do 1º ao 12º mês.
-    [GeneratedRegex(@"^[A-Z0-9]{4}\d{1,2}F$")] private static partial Regex RxFracionario();
+    private static readonly Regex RxFracionarioCache = new(@"^[A-Z0-9]{4}\d{1,2}F$");
+    private static Regex RxFracionario() => RxFracionarioCache;
     /// <summary>
     /// Groups: 1 is a four-character root, 2 is the series letter, 3 is two to four strike digits,
     /// 4 is an optional E, and 5 is an optional weekly W1 to W5.
     /// </summary>
-    [GeneratedRegex(@"^([A-Z0-9]{4})([A-X])(\d{2,4})(E)?(W[1-5])?$")] private static partial Regex RxOpcao();
-    [GeneratedRegex(@"^[A-Z0-9]{4}(\d{1,2})$")] private static partial Regex RxAcao();
+    private static readonly Regex RxOpcaoCache = new(@"^([A-Z0-9]{4})([A-X])(\d{2,4})(E)?(W[1-5])?$");
+    private static Regex RxOpcao() => RxOpcaoCache;
+    private static readonly Regex RxAcaoCache = new(@"^[A-Z0-9]{4}(\d{1,2})$");
+    private static Regex RxAcao() => RxAcaoCache;
 
     /// <summary>
     /// PETR4F (lote fracionário) vira PETR4, para que o mercado fracionário e o de lote

@@ -23,23 +23,6 @@ public enum Lado { Compra = 'C', Venda = 'V' }
 
 public enum Modalidade { Comum = 1, DayTrade, Fii }
 
-public enum TipoAtivo
-{
-    Indefinido = 0,
-    Acao,
-    Unit,
-    Bdr,
-    Etf,
-    Fii,
-    Fiagro,
-    Opcao,
-    FiInfra,
-    EtfRendaFixa,
-    Ouro,
-    Direito,
-    Futuro,
-}
-
 public enum TipoOpcao { Nenhum, Compra, Venda }
 
 public enum TipoEvento

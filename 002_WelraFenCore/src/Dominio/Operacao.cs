@@ -40,7 +40,7 @@ public sealed class Operacao
     public string Corretora { get; set; } = "";
 
     /// <summary>Operacao de exercicio de opcao (de compra ou de venda).</summary>
-    public bool EhExercicio => Mercado is Mercado.ExercicioCompra or Mercado.ExercicioVenda;
+    public bool EhExercicio => Mercado is Mercado.ExercicioOpcaoCompra or Mercado.ExercicioOpcaoVenda;
 
     /// <summary>
     /// Lado is cast to char, so the side prints as a single character.

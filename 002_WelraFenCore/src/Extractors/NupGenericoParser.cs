@@ -12,25 +12,25 @@ internal static partial class NupGenericoParser
     /// <summary>
     /// Up to 80 non-digit characters may sit between label and date, across line breaks.
     /// </summary>
-    [GeneratedRegex(@"Data\s*preg[ãa]o[^\d]{0,80}(?<data>\d{2}/\d{2}/\d{4})", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex PaymentDateRegex();
+    private static readonly Regex PaymentDateRegexCache = new(@"Data\s*preg[ãa]o[^\d]{0,80}(?<data>\d{2}/\d{2}/\d{4})", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    private static Regex PaymentDateRegex() => PaymentDateRegexCache;
 
-    [GeneratedRegex(@"Nr\.?\s*nota[^\d]{0,60}(?<num>\d[\d\.]*)", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex InvoiceNumberRegex();
+    private static readonly Regex InvoiceNumberRegexCache = new(@"Nr\.?\s*nota[^\d]{0,60}(?<num>\d[\d\.]*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    private static Regex InvoiceNumberRegex() => InvoiceNumberRegexCache;
 
-    [GeneratedRegex(@"\d{2}\.\d{3}\.\d{3}/\d{4}-\d{2}")]
-    private static partial Regex CnpjRegex();
+    private static readonly Regex CnpjRegexCache = new(@"\d{2}\.\d{3}\.\d{3}/\d{4}-\d{2}");
+    private static Regex CnpjRegex() => CnpjRegexCache;
 
     /// <summary>
     /// The amount takes either dot-grouped thousands ("1.234,56") or ungrouped digits ("1234,56").
     /// The C/D mark is optional, so the group can be empty.
     /// </summary>
-    [GeneratedRegex(@"L[íi]quido\s+para\s+(?<data>\d{2}/\d{2}/\d{4})\s+(?<valor>-?\d{1,3}(?:\.\d{3})*,\d{2}|-?\d+,\d{2})\s*(?<dc>[CD])?", RegexOptions.IgnoreCase)]
-    private static partial Regex LiquidoValueRegex();
+    private static readonly Regex LiquidoValueRegexCache = new(@"L[íi]quido\s+para\s+(?<data>\d{2}/\d{2}/\d{4})\s+(?<valor>-?\d{1,3}(?:\.\d{3})*,\d{2}|-?\d+,\d{2})\s*(?<dc>[CD])?", RegexOptions.IgnoreCase);
+    private static Regex LiquidoValueRegex() => LiquidoValueRegexCache;
 
     /// <summary>
     /// Base and amount must share the label's line.
     /// </summary>
-    [GeneratedRegex(@"I\.?R\.?R\.?F\.?\s*s/\s*opera[çc][õo]es[^\n]*?base\s*R?\$?\s*(?<base>[\d\.]+,\d{2})\s+(?<valor>[\d\.]+,\d{2})", RegexOptions.IgnoreCase)]
-    private static partial Regex IrrfBaseRegex();
+    private static readonly Regex IrrfBaseRegexCache = new(@"I\.?R\.?R\.?F\.?\s*s/\s*opera[çc][õo]es[^\n]*?base\s*R?\$?\s*(?<base>[\d\.]+,\d{2})\s+(?<valor>[\d\.]+,\d{2})", RegexOptions.IgnoreCase);
+    private static Regex IrrfBaseRegex() => IrrfBaseRegexCache;
 }

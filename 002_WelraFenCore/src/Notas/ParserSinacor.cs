@@ -15,32 +15,32 @@ public static partial class ParserSinacor
     static readonly CultureInfo Br = new("pt-BR");
 
     /// <summary>Reconhece a linha de negócio: BOVESPA, B3 RV ou similar seguido da coluna C/V.</summary>
-    [GeneratedRegex(@"(?:\d-BOVESPA|B3\s*RV\s*LISTADO|BOVESPA|B3\s*RV)\s+(?<cv>[CV])\s+(?<resto>.+)$", RegexOptions.IgnoreCase)]
-    private static partial Regex RxNegocio();
-    [GeneratedRegex(@"^(?<merc>VISTA|FRACIONARIO|FRACION[ÁA]RIO|OPCAO\s+DE\s+COMPRA|OP[CÇ][AÃ]O\s+DE\s+COMPRA|OPCAO\s+DE\s+VENDA|OP[CÇ][AÃ]O\s+DE\s+VENDA|OPC\s+COMPRA|OPC\s+VENDA|EXERC\s+OPC\s+COMPRA|EXERC\s+OPC\s+VENDA|EXERC[IÍ]CIO\s+OPC\s+COMPRA|EXERC[IÍ]CIO\s+OPC\s+VENDA|EXERC\.?\s+OPC\.?\s+COMPRA|EXERC\.?\s+OPC\.?\s+VENDA|TERMO|LEILAO|LEIL[ÃA]O)\s+(?<resto>.+)$", RegexOptions.IgnoreCase)]
-    private static partial Regex RxMercado();
+    private static readonly Regex RxNegocioCache = new(@"(?:\d-BOVESPA|B3\s*RV\s*LISTADO|BOVESPA|B3\s*RV)\s+(?<cv>[CV])\s+(?<resto>.+)$", RegexOptions.IgnoreCase);
+    private static Regex RxNegocio() => RxNegocioCache;
+    private static readonly Regex RxMercadoCache = new(@"^(?<merc>VISTA|FRACIONARIO|FRACION[ÁA]RIO|OPCAO\s+DE\s+COMPRA|OP[CÇ][AÃ]O\s+DE\s+COMPRA|OPCAO\s+DE\s+VENDA|OP[CÇ][AÃ]O\s+DE\s+VENDA|OPC\s+COMPRA|OPC\s+VENDA|EXERC\s+OPC\s+COMPRA|EXERC\s+OPC\s+VENDA|EXERC[IÍ]CIO\s+OPC\s+COMPRA|EXERC[IÍ]CIO\s+OPC\s+VENDA|EXERC\.?\s+OPC\.?\s+COMPRA|EXERC\.?\s+OPC\.?\s+VENDA|TERMO|LEILAO|LEIL[ÃA]O)\s+(?<resto>.+)$", RegexOptions.IgnoreCase);
+    private static Regex RxMercado() => RxMercadoCache;
     /// <summary>
     /// The value column has exactly two decimals, the price two to eight; quantity may carry
     /// thousand dots, which are stripped before parsing.
     /// </summary>
-    [GeneratedRegex(@"^(?<spec>.*?)\s+(?<qtd>\d{1,3}(?:\.\d{3})*|\d+)\s+(?<preco>\d{1,3}(?:\.\d{3})*,\d{2,8}|\d+,\d{2,8})\s+(?<valor>\d{1,3}(?:\.\d{3})*,\d{2}|\d+,\d{2})\s+(?<dc>[CD])\s*$")]
-    private static partial Regex RxCauda();
-    [GeneratedRegex(@"^(?<prazo>\d{2}/\d{2})\s+(?<resto>.+)$")]
-    private static partial Regex RxPrazo();
-    [GeneratedRegex(@"Nr\.?\s*[Nn]ota\s*(?:Folha\s*)?(?:Data\s*preg[ãa]o\s*)?\s*(?<num>\d[\d\.]*)\s+(?<folha>\d+)\s+(?<data>\d{2}/\d{2}/\d{4})", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex RxCabecalho();
-    [GeneratedRegex(@"Data\s*preg[ãa]o[^\d]{0,80}(?<data>\d{2}/\d{2}/\d{4})", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex RxDataPregao();
-    [GeneratedRegex(@"Nr\.?\s*nota[^\d]{0,60}(?<num>\d[\d\.]*)", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex RxNumero();
-    [GeneratedRegex(@"\d{2}\.\d{3}\.\d{3}/\d{4}-\d{2}")]
-    private static partial Regex RxCnpj();
-    [GeneratedRegex(@"L[íi]quido\s+para\s+(?<data>\d{2}/\d{2}/\d{4})\s+(?<valor>-?\d{1,3}(?:\.\d{3})*,\d{2}|-?\d+,\d{2})\s*(?<dc>[CD])?", RegexOptions.IgnoreCase)]
-    private static partial Regex RxLiquido();
-    [GeneratedRegex(@"I\.?R\.?R\.?F\.?\s*s/\s*opera[çc][õo]es[^\n]*?base\s*R?\$?\s*(?<base>[\d\.]+,\d{2})\s+(?<valor>[\d\.]+,\d{2})", RegexOptions.IgnoreCase)]
-    private static partial Regex RxIrrf();
-    [GeneratedRegex(@"IRRF\s*Day\s*Trade[^\n]*?(?:Proje[çc][ãa]o|Valor)\s*R?\$?\s*(?<valor>[\d\.]+,\d{2})", RegexOptions.IgnoreCase)]
-    private static partial Regex RxIrrfDt();
+    private static readonly Regex RxCaudaCache = new(@"^(?<spec>.*?)\s+(?<qtd>\d{1,3}(?:\.\d{3})*|\d+)\s+(?<preco>\d{1,3}(?:\.\d{3})*,\d{2,8}|\d+,\d{2,8})\s+(?<valor>\d{1,3}(?:\.\d{3})*,\d{2}|\d+,\d{2})\s+(?<dc>[CD])\s*$");
+    private static Regex RxCauda() => RxCaudaCache;
+    private static readonly Regex RxPrazoCache = new(@"^(?<prazo>\d{2}/\d{2})\s+(?<resto>.+)$");
+    private static Regex RxPrazo() => RxPrazoCache;
+    private static readonly Regex RxCabecalhoCache = new(@"Nr\.?\s*[Nn]ota\s*(?:Folha\s*)?(?:Data\s*preg[ãa]o\s*)?\s*(?<num>\d[\d\.]*)\s+(?<folha>\d+)\s+(?<data>\d{2}/\d{2}/\d{4})", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    private static Regex RxCabecalho() => RxCabecalhoCache;
+    private static readonly Regex RxDataPregaoCache = new(@"Data\s*preg[ãa]o[^\d]{0,80}(?<data>\d{2}/\d{2}/\d{4})", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    private static Regex RxDataPregao() => RxDataPregaoCache;
+    private static readonly Regex RxNumeroCache = new(@"Nr\.?\s*nota[^\d]{0,60}(?<num>\d[\d\.]*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    private static Regex RxNumero() => RxNumeroCache;
+    private static readonly Regex RxCnpjCache = new(@"\d{2}\.\d{3}\.\d{3}/\d{4}-\d{2}");
+    private static Regex RxCnpj() => RxCnpjCache;
+    private static readonly Regex RxLiquidoCache = new(@"L[íi]quido\s+para\s+(?<data>\d{2}/\d{2}/\d{4})\s+(?<valor>-?\d{1,3}(?:\.\d{3})*,\d{2}|-?\d+,\d{2})\s*(?<dc>[CD])?", RegexOptions.IgnoreCase);
+    private static Regex RxLiquido() => RxLiquidoCache;
+    private static readonly Regex RxIrrfCache = new(@"I\.?R\.?R\.?F\.?\s*s/\s*opera[çc][õo]es[^\n]*?base\s*R?\$?\s*(?<base>[\d\.]+,\d{2})\s+(?<valor>[\d\.]+,\d{2})", RegexOptions.IgnoreCase);
+    private static Regex RxIrrf() => RxIrrfCache;
+    private static readonly Regex RxIrrfDtCache = new(@"IRRF\s*Day\s*Trade[^\n]*?(?:Proje[çc][ãa]o|Valor)\s*R?\$?\s*(?<valor>[\d\.]+,\d{2})", RegexOptions.IgnoreCase);
+    private static Regex RxIrrfDt() => RxIrrfDtCache;
 
     /// <summary>BMF tem layout próprio (contratos futuros); neste programa só raso de ações é tratado.</summary>
     public static bool PareceBmf(string texto) =>
@@ -138,7 +138,7 @@ public static partial class ParserSinacor
         // Any market that is not cash, odd lot, forward or auction falls to options; the trailing
         // COMPRA or VENDA picks the call or put side.
         Mercado mercado = merc switch { "VISTA" => Mercado.Vista, "FRACIONARIO" => Mercado.Fracionario, "TERMO" => Mercado.Termo, "LEILAO" => Mercado.Leilao,
-            _ when merc.StartsWith("EXERC") => merc.EndsWith("COMPRA") ? Mercado.ExercicioCompra : Mercado.ExercicioVenda,
+            _ when merc.StartsWith("EXERC") => merc.EndsWith("COMPRA") ? Mercado.ExercicioOpcaoCompra : Mercado.ExercicioOpcaoVenda,
             _ => merc.EndsWith("COMPRA") ? Mercado.OpcaoCompra : Mercado.OpcaoVenda };
         var cauda = RxCauda().Match(mm.Groups["resto"].Value.Trim()); if (!cauda.Success) return null;
         string spec = cauda.Groups["spec"].Value.Trim(); string? obs = null;

@@ -55,8 +55,8 @@ public sealed partial class ReferenciaB3 : IDisposable
     // Chave = tokens-base do nome + classe. Ex.: "PETROBRAS ON NM" e
     // "PETRÓLEO BRASILEIRO PETROBRAS - ON" -> "PETROBRAS|ON".
     // ------------------------------------------------------------------
-    [GeneratedRegex(@"^(ON|PN[A-H]?|UNT|UNIT|CI|DR[N123E]|BDR|OR|PR|REC|DIR|BNS|CPA|TPR|PNR|ONR|PNV|ONP|PNP)$")]
-    private static partial Regex RxClasse();
+    private static readonly Regex RxClasseCache = new(@"^(ON|PN[A-H]?|UNT|UNIT|CI|DR[N123E]|BDR|OR|PR|REC|DIR|BNS|CPA|TPR|PNR|ONR|PNV|ONP|PNP)$");
+    private static Regex RxClasse() => RxClasseCache;
 
     public static string SemAcento(string s)
     {
@@ -226,8 +226,8 @@ public sealed partial class ReferenciaB3 : IDisposable
         using var resp = await http.GetAsync(UrlCotahist(ano), HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
         long? total = resp.Content.Headers.ContentLength;
-        await using var fs = File.Create(destino);
-        await using var s = await resp.Content.ReadAsStreamAsync(ct);
+        using var fs = File.Create(destino);
+        using var s = await resp.Content.ReadAsStreamAsync(ct);
         var buf = new byte[65536]; long lido = 0; var ult = DateTime.MinValue;
         int n;
         while ((n = await s.ReadAsync(buf, ct)) > 0)

@@ -15,8 +15,8 @@ public static partial class ResolvedorTickers
     /// optional F suffix, e.g. PETR4, TAEE11 or PETR4F. The tokens are already upper-cased when
     /// they are matched.
     /// </summary>
-    [GeneratedRegex(@"^[A-Z0-9]{4}\d{1,2}F?$")]
-    private static partial Regex RxTickerAcao();
+    private static readonly Regex RxTickerAcaoCache = new(@"^[A-Z0-9]{4}\d{1,2}F?$");
+    private static Regex RxTickerAcao() => RxTickerAcaoCache;
 
     /// <summary>Preenche o ticker das operacoes da nota que ainda nao tiverem.</summary>
     public static void Resolver(Nota nota, ReferenciaB3? refB3)
@@ -44,7 +44,7 @@ public static partial class ResolvedorTickers
 
         // For option and forward lines, the first token shaped like an option code is the traded
         // ticker itself.
-        if ((o.Mercado == Mercado.Opcao || o.Mercado == Mercado.Termo) && toks.FirstOrDefault(Tickers.EhOpcao) is { } optT)
+        if ((o.Mercado == Mercado.OpcaoCompra || o.Mercado == Mercado.OpcaoVenda || o.Mercado == Mercado.Termo) && toks.FirstOrDefault(Tickers.EhOpcao) is { } optT)
         {
             o.Ticker = Tickers.NormalizarOpcao(optT);
             return;

@@ -1,5 +1,5 @@
 using WelraFen.Core.Calculo;
-using WelraFen.Core.Calculo.Acrescimos;
+using static WelraFen.Core.Calculo.Acrescimos;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
