@@ -28,3 +28,24 @@ public sealed class CarteiraTemp : IDisposable
         try { Directory.Delete(Pasta, true); } catch (IOException) { }
     }
 }
+
+/// <summary>Escreve PDFs de teste: cada página é uma lista de linhas de texto, de cima para baixo.</summary>
+public static class PdfTeste
+{
+    public static string Escrever(string caminho, params string[][] paginas)
+    {
+        var builder = new UglyToad.PdfPig.Writer.PdfDocumentBuilder();
+        var fonte = builder.AddStandard14Font(UglyToad.PdfPig.Fonts.Standard14Fonts.Standard14Font.Helvetica);
+        foreach (var linhas in paginas)
+        {
+            var pagina = builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4);
+            double y = 800;
+            foreach (var l in linhas) { pagina.AddText(l, 9, new UglyToad.PdfPig.Core.PdfPoint(30, y), fonte); y -= 14; }
+        }
+        File.WriteAllBytes(caminho, builder.Build());
+        return caminho;
+    }
+
+    /// <summary>Todo o texto de um PDF, página após página.</summary>
+    public static string Ler(string caminho) => string.Join("\n", WelraFen.Core.Notas.PdfTexto.ExtrairPaginas(caminho));
+}
