@@ -181,25 +181,18 @@ namespace QuestPDF.Fluent
     internal sealed class Contexto(XGraphics gfx, TextStyle padrao)
     {
         private static readonly Dictionary<(string, double, bool), XFont> Fontes = new();
+        static Contexto() => GlobalFontSettings.FontResolver = new Fontes();
         public XGraphics Gfx { get; } = gfx;
         public TextStyle Padrao { get; } = padrao;
         public int Pagina { get; set; } = 1;
         public int TotalPaginas { get; set; } = 1;
 
-        /// <summary>A família pedida, ou a primeira de uma lista de fontes comuns que a máquina tenha.</summary>
         public XFont Fonte(string familia, double tamanho, bool negrito)
         {
             var chave = (familia, tamanho, negrito);
-            if (Fontes.TryGetValue(chave, out var f)) return f;
-            var opcoes = new XPdfFontOptions(PdfFontEncoding.Unicode);
-            var estilo = negrito ? XFontStyle.Bold : XFontStyle.Regular;
-            foreach (var nome in new[] { familia, "Arial", "Liberation Sans", "DejaVu Sans", GlobalFontSettings.FontResolver?.DefaultFontName })
-            {
-                if (nome is null) continue;
-                try { f = new XFont(nome, tamanho, estilo, opcoes); break; }
-                catch (Exception) { f = null; }
-            }
-            return Fontes[chave] = f ?? throw new InvalidOperationException($"Nenhuma fonte disponível para \"{familia}\".");
+            if (!Fontes.TryGetValue(chave, out var f))
+                Fontes[chave] = f = new XFont(familia, tamanho, negrito ? XFontStyle.Bold : XFontStyle.Regular, new XPdfFontOptions(PdfFontEncoding.Unicode));
+            return f;
         }
 
         public static XColor Cor(string hex)
@@ -208,6 +201,35 @@ namespace QuestPDF.Fluent
             uint v = Convert.ToUInt32(h, 16);
             return h.Length == 8 ? XColor.FromArgb((int)(v >> 24), (int)(v >> 16 & 255), (int)(v >> 8 & 255), (int)(v & 255))
                                  : XColor.FromArgb((int)(v >> 16 & 255), (int)(v >> 8 & 255), (int)(v & 255));
+        }
+    }
+
+    /// <summary>
+    /// Acha o arquivo .ttf da família nas pastas de fontes da máquina; a família que falta cai
+    /// para uma de métricas parecidas que a máquina tenha (Liberation Sans, DejaVu Sans).
+    /// </summary>
+    internal sealed class Fontes : IFontResolver
+    {
+        private static readonly Lazy<List<string>> Arquivos = new(() =>
+            new[] { Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "/usr/share/fonts", "/usr/local/share/fonts",
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".fonts") }
+                .Where(d => d.Length > 0 && Directory.Exists(d))
+                .SelectMany(d => Directory.EnumerateFiles(d, "*.ttf", SearchOption.AllDirectories)).ToList());
+
+        public string DefaultFontName => "Arial";
+
+        public byte[] GetFont(string faceName) => File.ReadAllBytes(faceName);
+
+        public FontResolverInfo? ResolveTypeface(string familyName, bool isBold, bool isItalic)
+        {
+            foreach (var familia in new[] { familyName, "Arial", "Liberation Sans", "DejaVu Sans" })
+            {
+                string b = familia.Replace(" ", "").ToLowerInvariant();
+                string? Achar(params string[] nomes) => Arquivos.Value.FirstOrDefault(a => nomes.Contains(Path.GetFileNameWithoutExtension(a).ToLowerInvariant()));
+                if (isBold && Achar(b + "-bold", b + "bd", b + "b") is { } negrito) return new FontResolverInfo(negrito);
+                if (Achar(b + "-regular", b, b + "-roman") is { } normal) return new FontResolverInfo(normal, isBold, false);
+            }
+            return Arquivos.Value.Count == 0 ? null : new FontResolverInfo(Arquivos.Value[0], isBold, false);
         }
     }
 
