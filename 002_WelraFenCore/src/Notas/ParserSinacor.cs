@@ -106,7 +106,7 @@ public static partial class ParserSinacor
         return resultado;
     }
 
-    static (string? num, DateTime? data) Cabecalho(string pag)
+    internal static (string? num, DateTime? data) Cabecalho(string pag)
     {
         var m = RxCabecalho().Match(pag); if (m.Success && Data(m.Groups["data"].Value) is { } d1) return (m.Groups["num"].Value.Replace(".", ""), d1);
         var dm = RxDataPregao().Match(pag); var nm = RxNumero().Match(pag);
@@ -115,7 +115,7 @@ public static partial class ParserSinacor
         if (dm.Success && Data(dm.Groups["data"].Value) is { } d2) return (nm.Success ? nm.Groups["num"].Value.Replace(".", "") : d2.ToString("yyyyMMdd"), d2);
         return (null, null);
     }
-    static string Corretora(string pag)
+    internal static string Corretora(string pag)
     {
         // Only the first 25 lines are searched; the first short line with a broker-like word,
         // other than the title, wins.
