@@ -34,8 +34,8 @@ public sealed class CarteirasForm : Form
         topo.Controls.Add(UiTheme.Sub_("Imposto de renda de bolsa de valores. Escolha a carteira (uma por CPF) — Enter abre."));
 
         var abrir = UiTheme.Botao("Abrir  (Enter)");
-        var nova = UiTheme.Botao("Nova carteira  (Ctrl+N)", destaque: false);
-        var procurar = UiTheme.Botao("Procurar arquivo...", destaque: false);
+        var nova = UiTheme.Botao("Nova carteira  (Ctrl+N)", primario: false);
+        var procurar = UiTheme.Botao("Procurar arquivo...", primario: false);
         abrir.Click += (_, _) => Abrir();
         nova.Click += (_, _) => Nova();
         procurar.Click += (_, _) => Procurar();
@@ -114,7 +114,7 @@ public sealed class CarteirasForm : Form
         var cpf = "";
         var d = new FormularioDialog("Nova carteira", "Uma carteira por investidor (CPF). Os dados ficam em C:\\WelraFen\\carteiras.")
             .Texto("Nome do investidor", () => nome, v => nome = v)
-            .Texto("CPF", () => cpf, v => cpf = v, ajuda: "Também é usado para abrir notas em PDF protegidas por senha.");
+            .Texto("CPF", () => cpf, v => cpf = v, dica: "Também é usado para abrir notas em PDF protegidas por senha.");
         // The CPF is checked as digits only, so punctuation such as 123.456.789-09 is accepted.
         d.Validar = () => nome.Length < 3 ? "Informe o nome." : !CpfValido(new string(cpf.Where(char.IsDigit).ToArray())) ? "CPF inválido." : null;
         if (d.ShowDialog(this) != DialogResult.OK)

@@ -26,7 +26,7 @@ public sealed class AtivacaoForm : Form
         MinimizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(560, 496);
-        UiTheme.Preparar(this, modal: true);
+        UiTheme.Preparar(this, dialogo: true);
 
         var cab = new Panel { Dock = DockStyle.Top, Height = 92, BackColor = UiTheme.SidebarFundo };
         var titulo = new Label { Text = "Assinatura / Ativação", Font = new Font("Segoe UI Semibold", 15f, FontStyle.Bold), ForeColor = Color.White, AutoSize = true, Location = new Point(24, 20) };
@@ -52,7 +52,7 @@ public sealed class AtivacaoForm : Form
         _email.Margin = new Padding(0, 0, 0, 8);
         _email.Text = _lic.Email ?? "";
 
-        _btnAtivar = UiTheme.Botao("Ativar nesta máquina", primaria: true);
+        _btnAtivar = UiTheme.Botao("Ativar nesta máquina", primario: true);
         _btnAtivar.Dock = DockStyle.Top;
         _btnAtivar.Height = 44;
         _btnAtivar.Margin = new Padding(0, 10, 0, 0);
@@ -94,7 +94,7 @@ public sealed class AtivacaoForm : Form
         // RightToLeft flow puts the first control added (_btnAssinar) at the far right, with
         // Fechar leftmost.
         var rodape = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 60, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(16, 10, 16, 10), BackColor = Color.White };
-        _btnAssinar = UiTheme.Botao("Assinar / Renovar", primaria: true);
+        _btnAssinar = UiTheme.Botao("Assinar / Renovar", primario: true);
         _btnAssinar.Click += (_, _) => AbrirPagamento();
         _btnVerificar = UiTheme.Botao("Verificar agora", false);
         _btnVerificar.Click += async (_, _) => await VerificarAsync();

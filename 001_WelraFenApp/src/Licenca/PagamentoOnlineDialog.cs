@@ -29,7 +29,7 @@ namespace WelraFen.App.Licenca
         /// <summary>
         /// Polling every 5 s starts only after a PIX is generated and stops when the window closes.
         /// </summary>
-        private readonly Timer _poll = new Timer { Interval = 5000 };
+        private readonly System.Windows.Forms.Timer _poll = new() { Interval = 5000 };
 
         public PagamentoOnlineDialog(LicencaManager lic, string email)
         {
@@ -39,7 +39,7 @@ namespace WelraFen.App.Licenca
             MaximizeBox = false; MinimizeBox = false;
             StartPosition = FormStartPosition.CenterParent;
             ClientSize = new Size(560, 560);
-            UiTheme.Preparar(this, fundoEscuro: true);
+            UiTheme.Preparar(this, dialogo: true);
 
             var faixa = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = UiTheme.SidebarFundo };
             faixa.Controls.Add(new Label

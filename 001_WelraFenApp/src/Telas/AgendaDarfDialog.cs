@@ -19,7 +19,7 @@ public sealed class AgendaDarfDialog : Form
     {
         _s = s;
         Text = "Agenda de DARF";
-        UiTheme.Preparar(this, mostrarAdicionar: true);
+        UiTheme.Preparar(this, dialogo: true);
         StartPosition = FormStartPosition.CenterParent;
         MinimumSize = new Size(620, 440);
         ClientSize = new Size(720, 480);
@@ -47,8 +47,8 @@ public sealed class AgendaDarfDialog : Form
 
         var menu = MenuContexto.ParaGrade(_g);
         var miDarf = menu.Item("Gerar DARF (PDF)", "\uE9F9", GerarDarf);
-        var miSicalc = menu.Item("Emitir no Sicalc", "\uE8A7", Sicalc, separador: false);
-        var miPagar = menu.Item("Registrar pagamento", "\uE823", RegistrarPagamento, separador: false);
+        var miSicalc = menu.Item("Emitir no Sicalc", "\uE8A7", Sicalc, negrito: false);
+        var miPagar = menu.Item("Registrar pagamento", "\uE823", RegistrarPagamento, negrito: false);
         menu.Opening += (_, _) =>
         {
             // Issuing a slip only makes sense for unpaid months; recording a payment stays enabled

@@ -46,7 +46,7 @@ public sealed class PlanejadorDialog : Form
 
         // Only positions with a quantity above zero and of these four asset types are listed.
         // Other asset types never reach Simular.
-        var posicoes = _s.Motor.PosicaoAtual.Where(p => p.Quantidade > 0 && p.Tipo is TipoAtivo.AcaoVista or TipoAtivo.Fii or TipoAtivo.Bdr or TipoAtivo.Etf)
+        var posicoes = _s.Motor.PosicaoAtual.Where(p => p.Quantidade > 0 && p.Tipo is TipoAtivo.Acao or TipoAtivo.Fii or TipoAtivo.Bdr or TipoAtivo.Etf)
                         .OrderBy(p => p.Ticker).Select(p => new Item(p)).ToList();
         foreach (var it in posicoes) _ativo.Items.Add(it);
 

@@ -16,14 +16,14 @@ public sealed class TelaAtivos : TelaLista, ITelaFocavel
 
     public TelaAtivos(Sessao s) : base(s, "Ativos",
         "Classificação tributária de cada ativo. FII/ETF/Unit têm regras diferentes — confira os marcados em amarelo. Informe CNPJ para a declaração.",
-        edita: true)
+        crud: true)
     {
         // The handler is attached once in the constructor, while Atualizar may rebind the grid
         // many times. RowIndex below zero is the header row, which has no bound item.
         G.CellFormatting += (_, e) =>
         {
             if (e.RowIndex >= 0 && e.CellStyle != null && G.Rows[e.RowIndex].DataBoundItem is AtivoView a
-                && a.Tipo == TipoAtivo.Desconhecido)
+                && a.Tipo == TipoAtivo.Indefinido)
                 e.CellStyle.BackColor = UiTheme.AmareloFundo;
         };
     }
@@ -58,10 +58,10 @@ public sealed class TelaAtivos : TelaLista, ITelaFocavel
 
         // Unclassified assets sort first because false orders before true, then by ticker, so the
         // rows flagged in yellow sit at the top of the grid.
-        var lista = tudo.Values.OrderBy(a => a.Tipo != TipoAtivo.Desconhecido).ThenBy(a => a.Ticker)
+        var lista = tudo.Values.OrderBy(a => a.Tipo != TipoAtivo.Indefinido).ThenBy(a => a.Ticker)
             .Select(a => new AtivoView(a)).ToList();
         G.DataSource = lista;
-        Rodape.Text = $"{lista.Count} ativo(s) • {lista.Count(a => a.Tipo == TipoAtivo.Desconhecido)} sem classificação";
+        Rodape.Text = $"{lista.Count} ativo(s) • {lista.Count(a => a.Tipo == TipoAtivo.Indefinido)} sem classificação";
     }
 
     protected override bool Novo()
@@ -103,12 +103,12 @@ public sealed class TelaAtivos : TelaLista, ITelaFocavel
         using var d = new FormularioDialog(titulo,
             "FII/Fiagro: 20% e ficha própria. Ação/Unit: isenção até R$ 20 mil/mês. " +
             "ETF/BDR: 15%, sem isenção. Opção: vencimento define quando vira pó.")
-            .Texto("Ticker", () => a.Ticker, v => a.Ticker = Tickers.Normalizar(v), obrig: true)
+            .Texto("Ticker", () => a.Ticker, v => a.Ticker = Tickers.Normalizar(v))
             .Combo("Tipo", TiposAtivo(), () => a.Tipo, v => a.Tipo = (TipoAtivo)v)
             .Texto("Nome", () => a.Nome, v => a.Nome = v)
             .Texto("CNPJ", () => a.Cnpj, v => a.Cnpj = string.IsNullOrWhiteSpace(v) ? null : v)
             .Texto("Ativo-objeto (opção)", () => a.AtivoObjeto,
-                v => a.AtivoObjeto = string.IsNullOrWhiteSpace(v) ? null : Tickers.Normalizar(v), obrig: true)
+                v => a.AtivoObjeto = string.IsNullOrWhiteSpace(v) ? null : Tickers.Normalizar(v))
             .Decimal("Strike (opção)", () => a.Strike, v => a.Strike = v, 2, true)
             .Data("Vencimento (opção)", () => a.Vencimento, v => a.Vencimento = v, true);
 

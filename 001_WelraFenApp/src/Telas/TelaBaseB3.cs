@@ -1,6 +1,5 @@
 using WelraFen.App.Ui;
 using WelraFen.Core.Dominio;
-using WelraFen.Core.Parsers;
 
 namespace WelraFen.App.Telas;
 

@@ -18,7 +18,7 @@ public sealed class TelaCarteira : TelaLista
 
     protected override void AdicionarItensMenu(MenuContexto m)
     {
-        m.Item("Abrir extrato do ativo", "\uE9D2", Extrato, bold: true);
+        m.Item("Abrir extrato do ativo", "\uE9D2", Extrato, negrito: true);
         m.Item("Planejar venda / isenção", "\uE1D0", () => { using var pl = new PlanejadorDialog(S); pl.ShowDialog(this); });
     }
 
@@ -27,15 +27,15 @@ public sealed class TelaCarteira : TelaLista
         // Columns are created only on the first refresh; later calls just rebind the data.
         if (G.Columns.Count == 0)
         {
-            UiTheme.Col(G, "Ticker", nameof(Linha.Ticker), w: 95);
-            UiTheme.Col(G, "Tipo", nameof(Linha.Tipo), w: 130);
-            UiTheme.Col(G, "Qtd", nameof(Linha.Quantidade), format: "N0", w: 90);
-            UiTheme.Col(G, "Preço médio", nameof(Linha.PrecoMedio), format: "N4", w: 110);
-            UiTheme.Col(G, "Custo total", nameof(Linha.Custo), format: "N2", w: 130);
-            UiTheme.Col(G, "Cotação", nameof(Linha.Cotacao), format: "N2", w: 95);
-            UiTheme.Col(G, "Valor de mercado", nameof(Linha.ValorMercado), format: "N2", w: 135);
-            UiTheme.Col(G, "Resultado", nameof(Linha.Resultado), format: "N2", w: 120);
-            UiTheme.Col(G, "%", nameof(Linha.Variacao), w: 80);
+            UiTheme.Col(G, "Ticker", nameof(Linha.Ticker), width: 95);
+            UiTheme.Col(G, "Tipo", nameof(Linha.Tipo), width: 130);
+            UiTheme.Col(G, "Qtd", nameof(Linha.Quantidade), format: "N0", width: 90);
+            UiTheme.Col(G, "Preço médio", nameof(Linha.PrecoMedio), format: "N4", width: 110);
+            UiTheme.Col(G, "Custo total", nameof(Linha.Custo), format: "N2", width: 130);
+            UiTheme.Col(G, "Cotação", nameof(Linha.Cotacao), format: "N2", width: 95);
+            UiTheme.Col(G, "Valor de mercado", nameof(Linha.ValorMercado), format: "N2", width: 135);
+            UiTheme.Col(G, "Resultado", nameof(Linha.Resultado), format: "N2", width: 120);
+            UiTheme.Col(G, "%", nameof(Linha.Variacao), width: 80);
         }
         var posicao = S.Motor.PosicaoAtual.Select(p =>
         {
@@ -63,11 +63,11 @@ public sealed class TelaCarteira : TelaLista
         // Does nothing when no row is selected.
         if (G.CurrentRow?.DataBoundItem is not Linha ln) return;
         using var f = new Form { Text = "Extrato — " + ln.Ticker, Size = new Size(1100, 600), StartPosition = FormStartPosition.CenterParent };
-        UiTheme.Preparar(f, comTitulo: true);
+        UiTheme.Preparar(f, dialogo: true);
         f.Padding = new Padding(16);
         var grade = UiTheme.Grade();
-        UiTheme.Col(grade, "Data", nameof(Movimento.Data), format: "dd/MM/yyyy", w: 95);
-        UiTheme.Col(grade, "Movimento", nameof(Movimento.Descricao), w: 0);
+        UiTheme.Col(grade, "Data", nameof(Movimento.Data), format: "dd/MM/yyyy", width: 95);
+        UiTheme.Col(grade, "Movimento", nameof(Movimento.Descricao), width: 0);
         UiTheme.Col(grade, "Qtd", nameof(Movimento.Quantidade), "N0", 85);
         UiTheme.Col(grade, "Preço", nameof(Movimento.Preco), "N4", 95);
         UiTheme.Col(grade, "Custos", nameof(Movimento.Custos), "N2", 80);

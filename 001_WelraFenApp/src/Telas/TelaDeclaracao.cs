@@ -35,7 +35,7 @@ public sealed class TelaDeclaracao : UserControl, ITela
     {
         _s = s;
         BackColor = UiTheme.Fundo;
-        var btn = UiTheme.Botao("Gerar relatório (PDF)  (Ctrl+P)", azul: true);
+        var btn = UiTheme.Botao("Gerar relatório (PDF)  (Ctrl+P)", primario: true);
         btn.Click += (_, _) => Pdf();
         var aj = UiTheme.Botao("Ajustes do contribuinte...");
         aj.Click += (_, _) => Ajustes();
@@ -176,20 +176,20 @@ public sealed class TelaDeclaracao : UserControl, ITela
             .Texto("Ações de PME isentas", () => pme, v => pme = v,
                 dica: "Tickers separados por vírgula (ex.: AGRO3, CRDE3). Ganho isento na venda — Lei 13.043/2014.")
             .Data("Isenção PME válida até", () => limite, v => limite = v,
-                dica: "A lei vigeu até 31/12/2023. Vendas após essa data voltam a ser tributadas.", aceitaVazio: true)
+                dica: "A lei vigeu até 31/12/2023. Vendas após essa data voltam a ser tributadas.", opcional: true)
             .Texto("Feriados municipais", () => feriados, v => feriados = v,
                 dica: "Datas aaaa-mm-dd separadas por vírgula. Adiam o vencimento do DARF se caírem no último dia útil.");
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         // Tickers may be separated by commas, semicolons, spaces or tabs. Empty pieces and
         // surrounding blanks are removed, so "AGRO3, ,CRDE3" gives two tickers.
-        var tickers = pme.Split([',', ';', ' ', '\t'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var tickers = pme.Split([',', ';', ' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
         // An empty date field falls back to 31/12/2023, so the PME exemption limit is always saved
         // with a date.
         _s.Carteira.SalvarAcoesIsentasPme(tickers, limite ?? new DateTime(2023, 12, 31));
         // Only dates that parse under the invariant culture are kept; unreadable entries are
         // dropped without any message. Newlines are also separators so that dates pasted one per
         // line still work.
-        var feriadosVar = feriados.Split([',', ';', ' ', '\t', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        var feriadosVar = feriados.Split([',', ';', ' ', '\t', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries)
             .Select(s => DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ? (DateTime?)d.Date : null)
             .Where(d => d.HasValue).Select(d => d!.Value);
         _s.Carteira.SalvarFeriadosMunicipais(feriadosVar);

@@ -75,14 +75,14 @@ public sealed class TelaEventos : TelaLista, ITelaFocavel
                 t => t switch
                 {
                     TipoEvento.TrocaCodigo => "Troca de código",
-                    TipoEvento.Incorporacao => "Incorporação / conversão",
+                    TipoEvento.Conversao => "Incorporação / conversão",
                     TipoEvento.Bonificacao => "Bonificação",
                     TipoEvento.Amortizacao => "Amortização / restituição de capital",
                     _ => t.ToString()
                 })
             .Data("Data ex", () => e.Data, v => e.Data = v.Value)
-            .Texto("Ticker", () => e.Ticker, v => e.Ticker = v, obrig: true)
-            .Texto("Ticker destino", () => e.TickerDestino, v => e.TickerDestino = v, obrig: true,
+            .Texto("Ticker", () => e.Ticker, v => e.Ticker = v)
+            .Texto("Ticker destino", () => e.TickerDestino, v => e.TickerDestino = v,
                  dica: "Troca de código / conversão / bonificação em outra classe.")
             .Decimal("Fator", () => e.Fator, v => e.Fator = v ?? 1, 8)
             .Decimal("Qtd ajuste (B3)", () => e.QuantidadeAjuste, v => e.QuantidadeAjuste = v, 6, true,
@@ -102,7 +102,7 @@ public sealed class TelaEventos : TelaLista, ITelaFocavel
                 return "Informe o fator (ou a Qtd ajuste).";
             // `is` binds tighter than `&&`, so this reads as "(TrocaCodigo or Incorporacao) and no
             // destination".
-            if (e.Tipo is TipoEvento.TrocaCodigo or TipoEvento.Incorporacao &&
+            if (e.Tipo is TipoEvento.TrocaCodigo or TipoEvento.Conversao &&
                 string.IsNullOrWhiteSpace(e.TickerDestino))
                 return "Informe o ticker de destino.";
             return null;

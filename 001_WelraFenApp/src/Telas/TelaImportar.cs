@@ -22,8 +22,8 @@ public sealed class TelaImportar : UserControl, ITela
 
         var btSel = UiTheme.Botao("Selecionar PDFs...  (Ctrl+O)");
         _btImportar = UiTheme.Botao("Gravar notas marcadas  (Ctrl+S)", cor: UiTheme.Verde);
-        var btLimpar = UiTheme.Botao("Limpar", azul: false);
-        var btB3 = UiTheme.Botao("Importar extrato da B3...", azul: false);
+        var btLimpar = UiTheme.Botao("Limpar", primario: false);
+        var btB3 = UiTheme.Botao("Importar extrato da B3...", primario: false);
         btSel.Click += (_, _) => Selecionar();
         _btImportar.Click += (_, _) => Gravar();
         btLimpar.Click += (_, _) => { _notas.Clear(); Recarregar(); };

@@ -217,9 +217,9 @@ public sealed class TelaImposto : UserControl, ITela
                 // A origem explica o resultado.
                 OrigemNome = r.Origem switch
                 {
-                    OrigemResultado.Recompra => "Recompra (descoberto)",
+                    OrigemResultado.Cobertura => "Recompra (descoberto)",
                     OrigemResultado.DayTrade => "Day trade",
-                    OrigemResultado.Expirada => "Opção virou pó",
+                    OrigemResultado.OpcaoVencida => "Opção virou pó",
                     _ => r.VendaPorExercicio ? "Venda por exercício" : "Venda",
                 },
                 r.Quantidade,

@@ -55,8 +55,8 @@ public sealed class TelaNotas : TelaLista
         f.Decimal("Corretagem / taxa operacional", () => n.Corretagem, v => n.Corretagem = v ?? 0);
         f.Decimal("ISS / impostos", () => n.Iss, v => n.Iss = v ?? 0);
         f.Decimal("Outros custos", () => n.OutrosCustos, v => n.OutrosCustos = v ?? 0);
-        f.Decimal("IRRF 0,005% (vazio = calcular)", () => n.IrrfOperacoes, v => n.IrrfOperacoes = v, 2, anulavel: true);
-        f.Decimal("IRRF day trade (vazio = calcular)", () => n.IrrfDayTrade, v => n.IrrfDayTrade = v, 2, anulavel: true);
+        f.Decimal("IRRF 0,005% (vazio = calcular)", () => n.IrrfOperacoes, v => n.IrrfOperacoes = v, 2, opcional: true);
+        f.Decimal("IRRF day trade (vazio = calcular)", () => n.IrrfDayTrade, v => n.IrrfDayTrade = v, 2, opcional: true);
         if (f.ShowDialog(this) != DialogResult.OK) { return false; }
         // The prompt above says saving spreads the costs across the note's operations again.
         S.Carteira.SalvarNota(n);
@@ -77,15 +77,15 @@ public sealed class TelaNotas : TelaLista
     /// Read-only row view over the note; totals are computed each time a cell is read, so they
     /// follow the current operations.
     /// </summary>
-    private sealed record Linha(Core.Nota N)
+    private sealed record Linha(Core.Dominio.Nota N)
     {
-        public Core.Nota N { get; init; } = N;
+        public Core.Dominio.Nota N { get; init; } = N;
         public DateTime Pregao => N.DataPregao;
         public string Numero => N.Numero;
         public string Corretora => N.Corretora;
         public int Ops => N.Operacoes.Count;
-        public decimal Compras => N.Operacoes.Where(o => o.Lado == Core.Lado.Compra).Sum(o => o.Valor);
-        public decimal Vendas => N.Operacoes.Where(o => o.Lado == Core.Lado.Venda).Sum(o => o.Valor);
+        public decimal Compras => N.Operacoes.Where(o => o.Lado == Core.Dominio.Lado.Compra).Sum(o => o.Valor);
+        public decimal Vendas => N.Operacoes.Where(o => o.Lado == Core.Dominio.Lado.Venda).Sum(o => o.Valor);
         public decimal Custos => N.CustosTotais;
         public decimal? Irrf => N.IrrfOperacoes;
         public decimal? Liquido => N.LiquidoNota;

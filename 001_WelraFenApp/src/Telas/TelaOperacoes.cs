@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using WelraFen.App.Servicos;
 using WelraFen.App.Ui;
 using WelraFen.Core.Dominio;
 
@@ -105,7 +104,7 @@ public sealed class TelaOperacoes : TelaLista, ITelaFocavel
 
     private bool AssistenteSubscricao()
     {
-        var o = new Operacao { Data = DateTime.Today, Lado = Lado.Compra, Mercado = Mercado.AVista, Corretora = UltimaCorretora() };
+        var o = new Operacao { Data = DateTime.Today, Lado = Lado.Compra, Mercado = Mercado.Vista, Corretora = UltimaCorretora() };
         var f = new FormularioDialog("Assistente de subscrição",
             "Você exerceu direitos de subscrição e recebeu novas ações pagando o preço de subscrição. Isso entra como uma COMPRA das novas ações — o preço médio é recalculado automaticamente.")
             .Data("Data da subscrição", () => o.Data, v => o.Data = v!.Value)
@@ -164,7 +163,7 @@ public sealed class TelaOperacoes : TelaLista, ITelaFocavel
     // ----- CRUD -----
     protected override bool Novo()
     {
-        var o = new Operacao { Data = DateTime.Today, Lado = Lado.Compra, Mercado = Mercado.AVista, Corretora = UltimaCorretora() };
+        var o = new Operacao { Data = DateTime.Today, Lado = Lado.Compra, Mercado = Mercado.Vista, Corretora = UltimaCorretora() };
         if (!Dialogo(o, "Nova operação manual")) return false;
         S.Carteira.SalvarOperacao(o);
         GarantirAtivo(o);
@@ -207,15 +206,15 @@ public sealed class TelaOperacoes : TelaLista, ITelaFocavel
 
     internal static string NomeMercado(Mercado m) => m switch
     {
-        Mercado.AVista => "À vista",
-        Mercado.ExercicioCompra => "Exercício de opção de compra",
-        Mercado.ExercicioVenda => "Exercício de opção de venda",
+        Mercado.Vista => "À vista",
+        Mercado.ExercicioOpcaoCompra => "Exercício de opção de compra",
+        Mercado.ExercicioOpcaoVenda => "Exercício de opção de venda",
         Mercado.OpcaoCompra => "Opção de compra",
         Mercado.OpcaoVenda => "Opção de venda",
         Mercado.Fracionario => "Fracionário",
-        Mercado.LeilaoFracao => "Leilão / venda de frações",
+        Mercado.Leilao => "Leilão / venda de frações",
         Mercado.Termo => "Termo",
-        Mercado.Futuro => "Futuro BM&F (índice/dólar)",
+        Mercado.FuturoBmf => "Futuro BM&F (índice/dólar)",
         _ => m.ToString()
     };
 

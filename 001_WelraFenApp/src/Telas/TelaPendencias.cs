@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using WelraFen.Core.Calculo;
 using WelraFen.Core.Dominio;
-using WelraFen.App.Servicos;
 using WelraFen.App.Ui;
 
 namespace WelraFen.App.Telas;

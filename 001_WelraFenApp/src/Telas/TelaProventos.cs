@@ -1,6 +1,5 @@
 using WelraFen.Core.Calculo;
 using WelraFen.Core.Dominio;
-using WelraFen.App.Servicos;
 using WelraFen.App.Ui;
 
 namespace WelraFen.App.Telas;
@@ -35,7 +34,7 @@ public sealed class TelaProventos : TelaLista
 
     protected override bool Novo()
     {
-        var p = new Provento { DataPagamento = DateTime.Today, Tipo = TipoProvento.Dividendos };
+        var p = new Provento { DataPagamento = DateTime.Today, Tipo = TipoProvento.Dividendo };
         if (!Dialogo(p)) return false;
         S.Carteira.SalvarProvento(p); return true;
     }
@@ -55,7 +54,7 @@ public sealed class TelaProventos : TelaLista
         var f = new FormularioDialog("Provento", "JCP: informe o bruto e o IR retido (15%). Dividendos e rendimentos de FII: normalmente sem IR.")
             .Data("Data de pagamento", () => p.DataPagamento, v => p.DataPagamento = v!.Value)
             .Texto("Ticker", () => p.Ticker, v => p.Ticker = Tickers.Normalizar(v), true)
-            .Enum("Tipo", () => p.Tipo, v => p.Tipo = v, t => t switch { TipoProvento.JurosSobreCapitalProprio => "Juros sobre capital próprio", TipoProvento.RendimentoFii => "Rendimento de FII/Fiagro", TipoProvento.Dividendos => "Dividendos", TipoProvento.AluguelAcoes => "Aluguel de ações (BTC)", _ => "Outro" })
+            .Enum("Tipo", () => p.Tipo, v => p.Tipo = v, t => t switch { TipoProvento.Jcp => "Juros sobre capital próprio", TipoProvento.RendimentoFii => "Rendimento de FII/Fiagro", TipoProvento.Dividendo => "Dividendos", TipoProvento.AluguelAcoes => "Aluguel de ações (BTC)", _ => "Outro" })
             .Decimal("Valor bruto", () => p.ValorBruto, v => p.ValorBruto = v.GetValueOrDefault())
             .Decimal("IR retido na fonte", () => p.IrRetido, v => p.IrRetido = v.GetValueOrDefault())
             .Texto("CNPJ da fonte pagadora", () => p.CnpjFontePagadora ?? (ativos.TryGetValue(p.Ticker, out var a) ? a.Cnpj : null),

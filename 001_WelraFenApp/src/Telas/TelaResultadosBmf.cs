@@ -1,5 +1,4 @@
 using WelraFen.Core.Dominio;
-using WelraFen.App.Servicos;
 using WelraFen.App.Ui;
 
 namespace WelraFen.App.Telas;

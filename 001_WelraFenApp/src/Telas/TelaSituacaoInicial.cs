@@ -9,7 +9,7 @@ public sealed class TelaSituacaoInicial : TelaLista
 {
     public TelaSituacaoInicial(Sessao s) : base(s, "Situação inicial",
         "Carteira e prejuízos ANTERIORES ao uso do sistema (ex.: posição em 31/12 do ano anterior, com o custo médio da sua declaração).",
-        edita: true, botoes: new Control[] { BotaoSaldos() })
+        crud: true, extras: new Control[] { BotaoSaldos() })
     {
         // The button is built in a static helper before the base constructor runs, so it is found
         // again by name to wire its click. Find throws if the name changes.
@@ -70,7 +70,7 @@ public sealed class TelaSituacaoInicial : TelaLista
             "Use a data do último dia ANTES das operações lançadas no sistema. " +
             "Quantidade negativa = posição vendida (opção lançada).")
             .Data("Data da posição", () => p.Data, v => p.Data = v!.Value)
-            .Texto("Ticker", () => p.Ticker, v => p.Ticker = Tickers.Normalizar(v), obrig: true)
+            .Texto("Ticker", () => p.Ticker, v => p.Ticker = Tickers.Normalizar(v))
             .Decimal("Quantidade", () => p.Quantidade, v => p.Quantidade = v ?? 0, 0)
             .Decimal("Custo total (R$)", () => p.CustoTotal, v => p.CustoTotal = v ?? 0, 2,
                 dica: "Qtd × preço médio (com custos). É o valor da sua declaração em Bens e Direitos.");

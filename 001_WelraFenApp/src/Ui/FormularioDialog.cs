@@ -22,7 +22,7 @@ public sealed class FormularioDialog : Form
         MinimizeBox = false;
         ShowInTaskbar = false;
         StartPosition = FormStartPosition.CenterParent;
-        UiTheme.Preparar(this, dark: true);
+        UiTheme.Preparar(this, dialogo: true);
     }
 
     // ----------------- Montagem dos campos -----------------
