@@ -75,7 +75,7 @@ public sealed class JanelaPrincipal : Form
     {
         var b = new Button
         {
-            Text = texto, Width = 212, Height = 38, FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleLeft,
+            Text = texto.Replace("&", "&&"), Width = 212, Height = 38, FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleLeft,
             ForeColor = UiTheme.SidebarTexto, BackColor = UiTheme.SidebarFundo, Font = UiTheme.Base, Cursor = Cursors.Hand, Margin = new Padding(0, 1, 0, 1),
         };
         b.FlatAppearance.BorderSize = 0;

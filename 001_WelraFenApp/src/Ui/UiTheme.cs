@@ -100,19 +100,20 @@ public static class UiTheme
         };
     }
 
-    /// <summary>Faixa do topo da tela: título, explicação e os botões de ação à direita.</summary>
+    /// <summary>Faixa do topo da tela: título, explicação e, abaixo, os botões de ação alinhados à direita.</summary>
     public static Control Cabecalho(string titulo, string sub, params Control[] acoes)
     {
-        var painel = new Panel { Dock = DockStyle.Top, Height = 96, BackColor = Fundo, Padding = new Padding(0, 0, 0, 10) };
-        var botoes = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false, BackColor = Fundo, Padding = new Padding(0, 8, 0, 0) };
-        botoes.Controls.AddRange(acoes);
-        var textos = new Panel { Dock = DockStyle.Fill, BackColor = Fundo };
-        var s = new Label { Text = sub, Dock = DockStyle.Fill, ForeColor = Sub, Font = Base };
-        var t = new Label { Text = titulo, Dock = DockStyle.Top, Height = 36, ForeColor = Texto, Font = TituloFonte };
-        textos.Controls.Add(s);
-        textos.Controls.Add(t);
-        painel.Controls.Add(textos);
-        painel.Controls.Add(botoes);
+        var painel = new Panel { Dock = DockStyle.Top, Height = acoes.Length > 0 ? 128 : 84, BackColor = Fundo, Padding = new Padding(0, 0, 0, 10) };
+        painel.Controls.Add(new Label { Text = sub, Dock = DockStyle.Fill, ForeColor = Sub, Font = Base });
+        if (acoes.Length > 0)
+        {
+            var linha = new Panel { Dock = DockStyle.Bottom, Height = 44, BackColor = Fundo };
+            var botoes = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false, BackColor = Fundo };
+            botoes.Controls.AddRange(acoes);
+            linha.Controls.Add(botoes);
+            painel.Controls.Add(linha);
+        }
+        painel.Controls.Add(new Label { Text = titulo, Dock = DockStyle.Top, Height = 36, ForeColor = Texto, Font = TituloFonte });
         return painel;
     }
 
