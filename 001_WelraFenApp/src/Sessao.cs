@@ -19,7 +19,8 @@ public sealed class Sessao : IDisposable
     {
         Carteira = Carteira.Abrir(arquivo);
         // O arquivo aberto vai para o topo da lista de recentes, sem repetir.
-        var lista = Recentes().Where(a => !string.Equals(a, arquivo, StringComparison.OrdinalIgnoreCase)).Prepend(Path.GetFullPath(arquivo)).Take(10);
+        var caminho = Path.GetFullPath(arquivo);
+        var lista = Recentes().Where(a => !string.Equals(a, caminho, StringComparison.OrdinalIgnoreCase)).Prepend(caminho).Take(10);
         try { File.WriteAllLines(Caminhos.Recentes, lista); } catch (IOException) { }
     }
 
