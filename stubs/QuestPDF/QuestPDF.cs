@@ -21,7 +21,7 @@ namespace QuestPDF
 
 namespace QuestPDF.Infrastructure
 {
-    public enum LicenseType { Community, Professional, Enterprise }
+    public enum LicenseType { Community }
 
     public interface IContainer { }
 
@@ -34,8 +34,6 @@ namespace QuestPDF.Infrastructure
     public sealed class TextStyle
     {
         internal float? Size; internal string? Family; internal bool? Negrito; internal string? Cor;
-
-        public static TextStyle Default => new();
 
         public TextStyle FontSize(float size) { Size = size; return this; }
         public TextStyle FontFamily(string family) { Family = family; return this; }
@@ -65,7 +63,7 @@ namespace QuestPDF.Helpers
     public static class Colors
     {
         public const string White = "#FFFFFF";
-        public const string Black = "#000000";
+        internal const string Black = "#000000";
     }
 }
 
