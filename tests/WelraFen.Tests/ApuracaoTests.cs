@@ -79,6 +79,20 @@ public class ApuracaoTests
         Assert.Equal(1000m, mai.DayTrade.BaseCalculo);
         Assert.Equal(200m, mai.DayTrade.ImpostoDevido);
         Assert.Equal(10m, mai.IrrfDtMes);
-        Assert.Equal(190m - mai.Irrf11033Mes, mai.ValorDarf);
+        Assert.Equal(0m, mai.Irrf11033Mes);
+        Assert.Equal(190m, mai.ValorDarf);
+    }
+
+    [Fact]
+    public void VendaEmParteDayTradeSoPoeORestoNaBaseDoIrrf0005()
+    {
+        using var t = new CarteiraTemp();
+        t.Op("2024-05-02", 'C', "WEGE3", 600, 40m);
+        t.Op("2024-05-06", 'C', "WEGE3", 1000, 40m);
+        t.Op("2024-05-06", 'V', "WEGE3", 1600, 41m);   // 1.000 em day trade, 600 vendidas da posição
+
+        var (_, meses) = t.C.Apurar(new DateTime(2024, 12, 31));
+
+        Assert.Equal(1.23m, Mes(meses, 2024, 5).Irrf11033Mes);   // 0,005% de 600 × 41
     }
 }

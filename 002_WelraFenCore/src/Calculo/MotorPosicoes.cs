@@ -637,14 +637,21 @@ public sealed class MotorPosicoes
         }
         // vendas sem nota com IRRF informado: estimativa de 0,005% por mês e corretora
         var porBase = new Dictionary<(int Ano, int Mes, string Corretora), (decimal Comum, decimal Fii)>();
+        // a parte day trade de uma venda fica fora da base (o day trade tem o seu IRRF de 1%)
+        var dayTrade = _r.Realizacoes.Where(r => r.Origem == OrigemResultado.DayTrade)
+            .GroupBy(r => (r.Data, r.Corretora.Trim().ToUpperInvariant(), r.Ticker))
+            .ToDictionary(g => g.Key, g => g.Sum(r => r.ValorAlienacao));
         foreach (var o in ops.Where(o => o.Lado == Lado.Venda && (o.NotaId is null || !notasComValor.Contains(o.NotaId.Value))))
         {
             // A note with IRRF explicitly 0 also suppresses the estimate.
             if (o.NotaId is { } notaId && notasPorId.TryGetValue(notaId, out var nota) && nota.IrrfOperacoes.HasValue) continue;
             var k = (o.Data.Year, o.Data.Month, o.Corretora.ToUpperInvariant());
+            var kdt = (o.Data.Date, o.Corretora.Trim().ToUpperInvariant(), o.Ticker);
+            var dt = Math.Min(o.Valor, dayTrade.GetValueOrDefault(kdt));
+            if (dt > 0) dayTrade[kdt] -= dt;
             // The estimate is 0.005% of the sale value, accumulated per month and broker before
             // rounding.
-            var valor = o.Valor * 0.00005m;
+            var valor = (o.Valor - dt) * 0.00005m;
             var acc = porBase.GetValueOrDefault(k);
             porBase[k] = TipoAtivoExt.EhFundoImobiliario(Tipo(o.Ticker)) ? (acc.Comum, acc.Fii + valor) : (acc.Comum + valor, acc.Fii);
         }
