@@ -1,5 +1,7 @@
 using System.Globalization;
+using System.Text;
 using MiniExcelLibs;
+using WelraFen.App.Telas;
 using WelraFen.Core.Dominio;
 using WelraFen.Core.Notas;
 
@@ -27,8 +29,9 @@ public class ImportadorB3Tests
         ["Credito", new DateTime(2024, 8, 5), "Incorporação", "XPTO3 - XPTO S.A.", "XP INVESTIMENTOS CCTVM S/A", 10, "-", "-"],
     ];
 
-    /// <summary>Grava a tabela como a Área do Investidor exporta: .xlsx com números e datas, ou .csv com texto pt-BR.</summary>
-    static string Gravar(string pasta, string nome, string ext, string[] cab, object[][] linhas)
+    /// <summary>Grava a tabela como a Área do Investidor exporta: .xlsx com números e datas, ou .csv com texto pt-BR
+    /// (UTF-8 sem BOM, ou na codificação dada).</summary>
+    static string Gravar(string pasta, string nome, string ext, string[] cab, object[][] linhas, Encoding? codificacao = null)
     {
         var arquivo = Path.Combine(pasta, nome + "." + ext);
         if (ext == "xlsx")
@@ -37,7 +40,7 @@ public class ImportadorB3Tests
         {
             var br = new CultureInfo("pt-BR");
             string T(object v) => v switch { DateTime d => d.ToString("dd/MM/yyyy"), decimal m => m.ToString("#,0.00######", br), _ => Convert.ToString(v, br)! };
-            File.WriteAllLines(arquivo, new[] { string.Join(";", cab) }.Concat(linhas.Select(l => string.Join(";", l.Select(T)))));
+            File.WriteAllLines(arquivo, new[] { string.Join(";", cab) }.Concat(linhas.Select(l => string.Join(";", l.Select(T)))), codificacao ?? new UTF8Encoding(false));
         }
         return arquivo;
     }
@@ -68,7 +71,8 @@ public class ImportadorB3Tests
     {
         using var t = new CarteiraTemp();
 
-        var r = ImportadorB3.Importar(Gravar(t.Pasta, "movimentacao", ext, CabMovimentacao, Movimentos));
+        // .csv como o Excel em português grava: ';', vírgula decimal e Windows-1252.
+        var r = ImportadorB3.Importar(Gravar(t.Pasta, "movimentacao", ext, CabMovimentacao, Movimentos, Encoding.GetEncoding(1252)));
 
         Assert.Equal([(TipoProvento.Dividendo, 52.5m), (TipoProvento.Jcp, 21m)], r.Proventos.Select(p => (p.Tipo, p.ValorBruto)));
         Assert.All(r.Proventos, p => Assert.Equal("PETR4", p.Ticker));
@@ -79,6 +83,27 @@ public class ImportadorB3Tests
         var aviso = Assert.Single(r.Avisos);
         Assert.Contains("XPTO3", aviso);
         Assert.Contains("F10", aviso);
+    }
+
+    [Fact]
+    public void ONegocioDaNotaEOProventoDeOutroFormatoNaoEntramDeNovo()
+    {
+        using var t = new CarteiraTemp();
+        var nota = new Nota { Numero = "1", DataPregao = new DateTime(2024, 1, 10), Corretora = "XP" };
+        nota.Operacoes.Add(new Operacao { Data = nota.DataPregao, Lado = Lado.Compra, Ticker = "PETR4", Quantidade = 100, Preco = 30.00m, Corretora = "XP" });
+        t.C.SalvarNota(nota);
+        var chavesOp = t.C.Operacoes().Select(TelaImportar.ChaveOp).ToHashSet();
+
+        var neg = ImportadorB3.Importar(Gravar(t.Pasta, "negociacao", "xlsx", CabNegociacao, Negocios));
+        foreach (var ext in new[] { "csv", "xlsx" })
+        {
+            var chavesProv = t.C.Proventos().Select(TelaImportar.ChaveProv).ToHashSet();
+            var mov = ImportadorB3.Importar(Gravar(t.Pasta, "movimentacao", ext, CabMovimentacao, Movimentos));
+            foreach (var p in mov.Proventos.Where(p => chavesProv.Add(TelaImportar.ChaveProv(p)))) t.C.SalvarProvento(p);
+        }
+
+        Assert.Equal(["PETR4", "PETRC350"], neg.Operacoes.Where(o => chavesOp.Add(TelaImportar.ChaveOp(o))).Select(o => o.Ticker));
+        Assert.Equal(2, t.C.Proventos().Count);
     }
 
     [Fact]

@@ -47,6 +47,31 @@ public class ImportadorBmfTests
     }
 
     [Fact]
+    public void LeNotaNoLayoutDeRotulosEValoresNaLinhaDeBaixo()
+    {
+        using var t = new CarteiraTemp();
+        static string Colunas(params string[] celulas) => string.Join("        ", celulas);
+        var pdf = PdfTeste.Escrever(Path.Combine(t.Pasta, "bmf-real.pdf"),
+        [
+            .. Cabecalho("5120448", "27/03/2025"),
+            "C WIN J25 16/04/2025 2 131.250,0000 DAY TRADE 60,00 C 0,00",
+            "V WIN J25 16/04/2025 2 131.480,0000 DAY TRADE 32,00 C 0,00",
+            "Resumo dos Negocios",
+            Colunas("IRRF", "IRRF Day Trade (proj.)", "Taxa operacional", "Taxa registro BM&F", "Taxas BM&F (emol+f.gar)"),
+            Colunas("0,00", "0,91", "0,00", "0,48 | D", "0,60 | D"),
+            Colunas("Outros Custos", "Impostos", "Ajuste de posicao", "Ajuste day trade", "Total das despesas"),
+            Colunas("0,00", "0,00", "0,00", "92,00 | C", "1,08 | D"),
+        ]);
+
+        var r = ImportadorBmf.LerPdf(pdf);
+
+        Assert.Empty(r.Avisos);
+        var n = Assert.Single(r.Resultados);
+        Assert.Equal(("5120448", new DateTime(2025, 3, 27), "WIN"), (n.NotaNumero, n.Data, n.Mercadoria));
+        Assert.Equal((90.92m, 0m, 0.91m, 0m), (n.ResultadoDayTrade, n.ResultadoComum, n.IrrfDayTrade, n.IrrfComum));
+    }
+
+    [Fact]
     public void NotaEmDuasPaginasSomaContratosERepartiDespesas()
     {
         using var t = new CarteiraTemp();

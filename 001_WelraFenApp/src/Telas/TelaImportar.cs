@@ -270,9 +270,10 @@ public sealed class TelaImportar : UserControl, ITela
 
     // ============================================================ extrato B3 (Excel/CSV)
 
-    /// <summary>Chave para reconhecer uma operação já lançada (idempotência).</summary>
-    private static string ChaveOp(Operacao o) => $"{o.Data:yyyyMMdd}|{o.Ticker}|{o.Lado}|{o.Mercado}|{o.Quantidade}|{o.Preco}";
-    private static string ChaveProv(Provento p) => $"{p.DataPagamento:yyyyMMdd}|{p.Ticker}|{(int)p.Tipo}|{p.ValorBruto}";
+    /// <summary>Chave para reconhecer uma operação já lançada (idempotência). Os números sem zeros
+    /// à direita: a nota dá 38,90 e a planilha 38,9.</summary>
+    public static string ChaveOp(Operacao o) => $"{o.Data:yyyyMMdd}|{o.Ticker}|{o.Lado}|{o.Mercado}|{o.Quantidade:0.########}|{o.Preco:0.########}";
+    public static string ChaveProv(Provento p) => $"{p.DataPagamento:yyyyMMdd}|{p.Ticker}|{(int)p.Tipo}|{p.ValorBruto:0.########}";
     private static string ChaveEvt(EventoCorporativo e) => $"{e.Data:yyyyMMdd}|{Core.Calculo.Tickers.Normalizar(e.Ticker)}|{(int)e.Tipo}|{e.QuantidadeAjuste}|{e.ValorUnitario}";
 
     private void ImportarB3()

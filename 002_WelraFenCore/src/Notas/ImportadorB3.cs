@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text;
 using MiniExcelLibs;
 using MiniExcelLibs.Csv;
 using WelraFen.Core.Calculo;
@@ -148,7 +149,15 @@ public static class ImportadorB3
         if (arquivo.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
         {
             var primeira = File.ReadLines(arquivo).FirstOrDefault(l => l.Trim().Length > 0) ?? "";
-            config = new CsvConfiguration { Seperator = primeira.Count(c => c == ';') > primeira.Count(c => c == ',') ? ';' : ',' };
+            // "CSV UTF-8" do Excel ou da B3; o "CSV (separado por vírgulas)" do Excel em português é Windows-1252.
+            Encoding codificacao = Encoding.UTF8;
+            try { new UTF8Encoding(false, true).GetString(File.ReadAllBytes(arquivo)); }
+            catch (DecoderFallbackException) { codificacao = Encoding.GetEncoding(1252); }
+            config = new CsvConfiguration
+            {
+                Seperator = primeira.Count(c => c == ';') > primeira.Count(c => c == ',') ? ';' : ',',
+                StreamReaderFunc = s => new StreamReader(s, codificacao),
+            };
         }
         IEnumerable<object> linhas = MiniExcel.Query(arquivo, useHeaderRow: false, configuration: config);
         return linhas.Cast<IDictionary<string, object?>>().Select(l => l.Values.ToArray()).ToList();

@@ -20,6 +20,8 @@ public static class ImportadorBmf
     static readonly CultureInfo Br = new("pt-BR");
     static readonly Regex RxContrato = new(@"^(?:\S+\s+)?[CV]\s+(?<merc>[A-Z]{3})\s?[FGHJKMNQUVXZ]\d{2}\b", RegexOptions.Multiline);
     const string Numero = @"-?\d{1,3}(?:\.\d{3})*,\d{2}|-?\d+,\d{2}";
+    /// <summary>Um valor com o seu "C"/"D" opcional ("92,00 | C"), sem passar da linha.</summary>
+    const string ValorDc = @"(?<v>" + Numero + @")[^\S\n]*\|?[^\S\n]*(?<dc>[CD])?\b";
 
     /// <summary>Nota em leitura: somas de todas as suas páginas.</summary>
     sealed class NotaBmf
@@ -61,7 +63,7 @@ public static class ImportadorBmf
             foreach (Match m in RxContrato.Matches(pag)) atual!.Mercadorias.Add(m.Groups["merc"].Value);
             atual!.AjusteDayTrade = Valor(pag, @"Ajuste\s+day\s*trade", true) ?? atual.AjusteDayTrade;
             atual.AjustePosicao = Valor(pag, @"Ajuste\s+de\s+posi[çc][ãa]o", true) ?? atual.AjustePosicao;
-            atual.Despesas = Valor(pag, @"Total\s+(?:das\s+)?despesas", false) ?? atual.Despesas;
+            atual.Despesas = Valor(pag, @"Total\s+(?:(?:das\s+)?despesas|de\s+custos\s+operacionais)", false) ?? atual.Despesas;
             atual.IrrfDayTrade = Valor(pag, @"IRRF\s+Day\s*Trade\s*\(proj\.?\)", false) ?? atual.IrrfDayTrade;
             atual.Irrf = Valor(pag, @"\bIRRF", false) ?? atual.Irrf;
         }
@@ -88,12 +90,31 @@ public static class ImportadorBmf
         return resultado;
     }
 
-    /// <summary>Valor logo após o rótulo; com sinal, "D" (débito) o torna negativo e "C" positivo.</summary>
+    /// <summary>
+    /// Valor logo após o rótulo, na mesma linha; senão, no layout das notas reais (uma linha de
+    /// rótulos e, abaixo, uma de valores na mesma ordem), o valor da posição do rótulo na sua linha.
+    /// Com sinal, "D" (débito) o torna negativo e "C" positivo.
+    /// </summary>
     static decimal? Valor(string pag, string rotulo, bool comSinal)
     {
-        var m = Regex.Match(pag, rotulo + @"\s*:?\s*(?<v>" + Numero + @")\s*\|?\s*(?<dc>[CD])?\b", RegexOptions.IgnoreCase);
-        if (!m.Success) return null;
+        var m = Regex.Match(pag, rotulo + @"[^\S\n]*:?[^\S\n]*" + ValorDc, RegexOptions.IgnoreCase);
+        if (!m.Success) m = ValorAbaixo(pag, rotulo);
+        if (m is not { Success: true }) return null;
         var v = Math.Abs(decimal.Parse(m.Groups["v"].Value, NumberStyles.Number, Br));
         return comSinal && m.Groups["dc"].Value.Equals("D", StringComparison.OrdinalIgnoreCase) ? -v : v;
+    }
+
+    /// <summary>Os rótulos de uma linha se separam por colunas (dois espaços ou mais, ver PdfTexto).</summary>
+    static Match? ValorAbaixo(string pag, string rotulo)
+    {
+        var linhas = pag.Split('\n');
+        for (int i = 0; i + 1 < linhas.Length; i++)
+        {
+            var rotulos = Regex.Split(linhas[i].Trim(), @"\s{2,}");
+            int k = Array.FindIndex(rotulos, r => Regex.IsMatch(r, "^(?:" + rotulo + ")$", RegexOptions.IgnoreCase));
+            var valores = Regex.Matches(linhas[i + 1], ValorDc);
+            if (k >= 0 && valores.Count == rotulos.Length) return valores[k];
+        }
+        return null;
     }
 }

@@ -49,8 +49,20 @@ public static class PdfTexto
         }
         var sb = new StringBuilder();
         // Lines come out top to bottom, one per text line, so the parser can split on '\n'.
+        // Words a space apart are joined by one space; a gap wider than the font size (a column
+        // break) becomes two spaces.
         foreach (var (_, doLinha) in linhas.OrderByDescending(l => l.Y))
-            sb.AppendLine(string.Join(' ', doLinha.OrderBy(w => w.BoundingBox.Left).Select(w => w.Text)));
+        {
+            Word? anterior = null;
+            foreach (var w in doLinha.OrderBy(w => w.BoundingBox.Left))
+            {
+                if (anterior is not null)
+                    sb.Append(w.BoundingBox.Left - anterior.BoundingBox.Right > w.Letters[0].PointSize ? "  " : " ");
+                sb.Append(w.Text);
+                anterior = w;
+            }
+            sb.AppendLine();
+        }
         return sb.ToString();
     }
 }
