@@ -1,6 +1,9 @@
+using System.Reflection;
 using WelraFen.App;
 using WelraFen.App.Forms;
 using WelraFen.App.Licenca;
+using WelraFen.App.Telas;
+using WelraFen.App.Ui;
 using WelraFen.Core.Dominio;
 
 namespace WelraFen.Tests;
@@ -53,6 +56,35 @@ public class JanelaTests
         janela.Mostrar("ativos", "VALE3");
         var ativos = Todos(janela).OfType<DataGridView>().First(g => g.Visible);
         Assert.Equal("VALE3", ativos.CurrentRow.Cells["Ticker"].Value);
+
+        // Minha carteira só consulta: sem Novo/Editar/Excluir.
+        janela.Mostrar("carteira");
+        Assert.DoesNotContain(Todos(janela).OfType<Button>(), b => b.Visible && b.Text.StartsWith("Excluir"));
+
+        // Liquidar termo: o diálogo recebe o preço e salva, como o usuário faria.
+        t.C.SalvarOperacao(new Operacao { Data = new DateTime(2024, 10, 1), Lado = Lado.Compra, Ticker = "BBAS3", Quantidade = 100, Preco = 50m, Mercado = Mercado.Termo, Corretora = "XP" });
+        s.Invalidar();
+        janela.Mostrar("operacoes");
+        var dialogo = new System.Windows.Forms.Timer { Interval = 50 };
+        dialogo.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<FormularioDialog>().FirstOrDefault() is not { } f) return;
+            dialogo.Stop();
+            Todos(f).OfType<CaixaArredondada>().ElementAt(1).Text = "52,00";
+            Todos(f).OfType<Button>().First(b => b.Text.StartsWith("Salvar")).PerformClick();
+        };
+        dialogo.Start();
+        Todos(janela).OfType<DataGridView>().First(g => g.Visible).ContextMenuStrip.Items.Cast<ToolStripItem>()
+            .First(i => i.Text.StartsWith("Liquidar termo")).PerformClick();
+        Assert.Contains(s.Carteira.Operacoes(), o => o.Ticker == "BBAS3" && o.Lado == Lado.Venda && o.Mercado == Mercado.Termo && o.Quantidade == 100 && o.Preco == 52m);
+        Assert.Contains(s.Motor.Realizacoes, r => r.Ticker == "BBAS3" && r.Ganho == 200m);
+
+        // Um atalho da tela (Ctrl+S em Importar notas) chega a ela com o foco em qualquer controle.
+        janela.Mostrar("importar");
+        Keys? recebida = null;
+        Todos(janela).OfType<TelaImportar>().Single().KeyDown += (_, e) => recebida = e.KeyData;
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(janela, [new KeyEventArgs(Keys.Control | Keys.S)]);
+        Assert.Equal(Keys.Control | Keys.S, recebida);
 
         // Por último e sem processar mensagens: com a base vazia, a tela ofereceria o download.
         janela.Mostrar("base");

@@ -16,6 +16,9 @@ public sealed class JanelaPrincipal : Form
     private readonly Dictionary<string, Button> _botoes = new();
     private readonly (string Chave, string Nome, Keys Tecla, Func<Control> Criar)[] _itens;
 
+    private static readonly System.Reflection.MethodInfo TeclaNaTela =
+        typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+
     /// <summary>Chave da tela à mostra.</summary>
     public string? Atual { get; private set; }
 
@@ -64,7 +67,9 @@ public sealed class JanelaPrincipal : Form
         KeyDown += (_, e) =>
         {
             var it = _itens.FirstOrDefault(i => i.Tecla != Keys.None && i.Tecla == e.KeyCode && !e.Control && !e.Alt);
-            if (it.Chave is null) return;
+            // Os atalhos de cada tela (Ctrl+O, Ctrl+D...) estão no KeyDown dela, mas o foco fica na
+            // grade ou num botão: a janela, que vê as teclas primeiro, passa as outras à tela à mostra.
+            if (it.Chave is null) { if (Atual is not null) TeclaNaTela.Invoke(_telas[Atual], [e]); return; }
             e.Handled = true;
             Mostrar(it.Chave);
         };

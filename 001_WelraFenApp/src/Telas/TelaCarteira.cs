@@ -8,7 +8,7 @@ namespace WelraFen.App.Telas;
 public sealed class TelaCarteira : TelaLista
 {
     public TelaCarteira(Sessao s) : base(s, "Minha carteira",
-        "Posição atual com preço médio fiscal (inclui custos). Cotação = último fechamento da base B3. Enter abre o extrato do ativo.")
+        "Posição atual com preço médio fiscal (inclui custos). Cotação = último fechamento da base B3. Enter abre o extrato do ativo.", crud: false)
     {
         UiTheme.ColorirSinal(G, "Resultado");
         // Enter is marked handled so the grid does not also move to the next row.

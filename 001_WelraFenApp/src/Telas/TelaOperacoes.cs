@@ -76,7 +76,7 @@ public sealed class TelaOperacoes : TelaLista, ITelaFocavel
             "Encerra uma posição a termo em aberto pela diferença de preço (liquidação financeira/antecipada). " +
             "Cria a operação de fechamento no mercado a termo; o resultado entra na ficha de mercado a termo (sem isenção de 20 mil).")
             .Combo("Posição a termo", itens,
-                () => ticker, v => ticker = (string)((FormularioDialog.ItemCombo)v!).Valor!)
+                () => ticker, v => ticker = (string)v!)
             .Data("Data da liquidação", () => liq.Data, v => liq.Data = v!.Value)
             .Decimal("Preço de liquidação (R$/ação)", () => liq.Preco, v => liq.Preco = v.GetValueOrDefault(), 4,
                 dica: "Preço de referência do ativo na liquidação.")
