@@ -98,12 +98,15 @@ public class ImportadorB3Tests
         foreach (var ext in new[] { "csv", "xlsx" })
         {
             var chavesProv = t.C.Proventos().Select(TelaImportar.ChaveProv).ToHashSet();
+            var chavesEvt = t.C.Eventos().Select(TelaImportar.ChaveEvt).ToHashSet();
             var mov = ImportadorB3.Importar(Gravar(t.Pasta, "movimentacao", ext, CabMovimentacao, Movimentos));
             foreach (var p in mov.Proventos.Where(p => chavesProv.Add(TelaImportar.ChaveProv(p)))) t.C.SalvarProvento(p);
+            foreach (var e in mov.Eventos.Where(e => chavesEvt.Add(TelaImportar.ChaveEvt(e)))) t.C.SalvarEvento(e);
         }
 
         Assert.Equal(["PETR4", "PETRC350"], neg.Operacoes.Where(o => chavesOp.Add(TelaImportar.ChaveOp(o))).Select(o => o.Ticker));
         Assert.Equal(2, t.C.Proventos().Count);
+        Assert.Single(t.C.Eventos(), e => e.Tipo == TipoEvento.Bonificacao);
     }
 
     [Fact]

@@ -274,7 +274,7 @@ public sealed class TelaImportar : UserControl, ITela
     /// à direita: a nota dá 38,90 e a planilha 38,9.</summary>
     public static string ChaveOp(Operacao o) => $"{o.Data:yyyyMMdd}|{o.Ticker}|{o.Lado}|{o.Mercado}|{o.Quantidade:0.########}|{o.Preco:0.########}";
     public static string ChaveProv(Provento p) => $"{p.DataPagamento:yyyyMMdd}|{p.Ticker}|{(int)p.Tipo}|{p.ValorBruto:0.########}";
-    private static string ChaveEvt(EventoCorporativo e) => $"{e.Data:yyyyMMdd}|{Core.Calculo.Tickers.Normalizar(e.Ticker)}|{(int)e.Tipo}|{e.QuantidadeAjuste}|{e.ValorUnitario}";
+    public static string ChaveEvt(EventoCorporativo e) => $"{e.Data:yyyyMMdd}|{Core.Calculo.Tickers.Normalizar(e.Ticker)}|{(int)e.Tipo}|{e.QuantidadeAjuste:0.########}|{e.ValorUnitario:0.########}";
 
     private void ImportarB3()
     {
