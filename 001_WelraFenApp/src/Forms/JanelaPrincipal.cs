@@ -119,9 +119,9 @@ public sealed class JanelaPrincipal : Form
         if (avisar.Count == 0) return;
         var texto = string.Join("   •   ", avisar.Select(p =>
             $"{p.Mes:00}/{p.Ano}: R$ {p.Valor:N2} " + (p.Situacao == AgendaDarf.SituacaoDarf.Vencido ? $"venceu em {p.Vencimento:dd/MM/yyyy}" : $"vence em {p.Vencimento:dd/MM/yyyy}")));
-        var faixa = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = UiTheme.AmareloFundo, Padding = new Padding(14, 0, 8, 0) };
-        var fechar = new LinkLabel { Text = "Fechar", Dock = DockStyle.Right, Width = 60, TextAlign = ContentAlignment.MiddleRight };
-        var agenda = new LinkLabel { Text = "Abrir agenda de DARF", Dock = DockStyle.Right, Width = 170, TextAlign = ContentAlignment.MiddleRight };
+        var faixa = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = UiTheme.AmareloFundo, Padding = new Padding(14, 12, 8, 0) };
+        var fechar = new LinkLabel { Text = "Fechar", Dock = DockStyle.Right, Width = 60 };
+        var agenda = new LinkLabel { Text = "Abrir agenda de DARF", Dock = DockStyle.Right, Width = 170 };
         var msg = new Label { Text = "DARF a pagar — " + texto, Dock = DockStyle.Fill, ForeColor = UiTheme.Texto, Font = UiTheme.Negrito, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
         fechar.LinkClicked += (_, _) => faixa.Dispose();
         agenda.LinkClicked += (_, _) => { using var d = new AgendaDarfDialog(_s); d.ShowDialog(this); };

@@ -104,7 +104,7 @@ public static class UiTheme
     public static Control Cabecalho(string titulo, string sub, params Control[] acoes)
     {
         var painel = new Panel { Dock = DockStyle.Top, Height = acoes.Length > 0 ? 128 : 84, BackColor = Fundo, Padding = new Padding(0, 0, 0, 10) };
-        painel.Controls.Add(new Label { Text = sub, Dock = DockStyle.Fill, ForeColor = Sub, Font = Base });
+        painel.Controls.Add(new Label { Text = sub, Dock = DockStyle.Fill, ForeColor = Sub, Font = Base, UseMnemonic = false });
         if (acoes.Length > 0)
         {
             var linha = new Panel { Dock = DockStyle.Bottom, Height = 44, BackColor = Fundo };
@@ -113,7 +113,7 @@ public static class UiTheme
             linha.Controls.Add(botoes);
             painel.Controls.Add(linha);
         }
-        painel.Controls.Add(new Label { Text = titulo, Dock = DockStyle.Top, Height = 36, ForeColor = Texto, Font = TituloFonte });
+        painel.Controls.Add(new Label { Text = titulo, Dock = DockStyle.Top, Height = 36, ForeColor = Texto, Font = TituloFonte, UseMnemonic = false });
         return painel;
     }
 
