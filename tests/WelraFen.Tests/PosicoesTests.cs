@@ -56,19 +56,25 @@ public class PosicoesTests
         Assert.Equal(new DateTime(2024, 4, 19), r.Data);
         Assert.Equal(-500m, r.Ganho);
         Assert.DoesNotContain(motor.PosicaoAtual, p => p.Quantidade != 0);
+        var m = Assert.Single(motor.Movimentos, m => m.Descricao.StartsWith("Vencimento"));
+        Assert.Equal((-1000m, 0m, 0m), (m.Quantidade, m.QtdApos, m.PrecoMedioApos));
     }
 
     [Fact]
-    public void DesdobramentoEBonificacaoMudamQuantidadeECusto()
+    public void DesdobramentoBonificacaoETrocaDeCodigoMudamQuantidadeECusto()
     {
         using var t = new CarteiraTemp();
         t.Op("2024-01-10", 'C', "ITSA4", 100, 10m);
         t.C.SalvarEvento(new EventoCorporativo { Ticker = "ITSA4", Tipo = TipoEvento.Desdobramento, Data = new DateTime(2024, 2, 1), Fator = 2 });
         t.C.SalvarEvento(new EventoCorporativo { Ticker = "ITSA4", Tipo = TipoEvento.Bonificacao, Data = new DateTime(2024, 3, 1), Fator = 0.1m, ValorUnitario = 4m });
+        t.C.SalvarEvento(new EventoCorporativo { Ticker = "ITSA4", Tipo = TipoEvento.TrocaCodigo, Data = new DateTime(2024, 4, 1), TickerDestino = "ITSB4" });
 
         var (motor, _) = t.C.Apurar(new DateTime(2024, 12, 31));
 
+        var saida = Assert.Single(motor.Movimentos, m => m.Ticker == "ITSA4" && m.Data.Month == 4);
+        Assert.Equal((-220m, 0m, 0m), (saida.Quantidade, saida.QtdApos, saida.PrecoMedioApos));
         var p = Assert.Single(motor.PosicaoAtual);
+        Assert.Equal("ITSB4", p.Ticker);
         Assert.Equal(220, p.Quantidade);                 // 100 × 2 + 10%
         Assert.Equal(1080m, p.CustoTotal);               // 1000 + 20 × 4,00
         Assert.Empty(motor.Realizacoes);

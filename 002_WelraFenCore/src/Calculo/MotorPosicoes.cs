@@ -267,9 +267,10 @@ public sealed class MotorPosicoes
                     Avisar(e.Data, dest, "Destino com posição em sentido oposto — verifique.", true);
                 dpos.Quantity += novaQtd;
                 dpos.Custo += p.Custo;        // transferência de custo
-                Mov(e.Data, t, $"{e.Tipo} → {dest}", -p.Quantity, 0, 0);
-                Mov(e.Data, dest, $"{e.Tipo} ← {t}", novaQtd, 0, 0);
+                var qtdOrigem = p.Quantity;
                 p.Quantity = 0; p.Custo = 0;
+                Mov(e.Data, t, $"{e.Tipo} → {dest}", -qtdOrigem, 0, 0);
+                Mov(e.Data, dest, $"{e.Tipo} ← {t}", novaQtd, 0, 0);
                 break;
             }
 
@@ -593,8 +594,9 @@ public sealed class MotorPosicoes
             CustoAquisicao = comprada ? R2(p.Custo) : 0
         };
         Registrar(real);
-        Mov(dia, t, comprada ? "Vencimento (virou pó) — perda do prêmio" : "Vencimento (virou pó) — prêmio é ganho", -p.Quantity, 0, 0, real.Ganho);
+        var qtd = p.Quantity;
         p.Quantity = 0; p.Custo = 0;
+        Mov(dia, t, comprada ? "Vencimento (virou pó) — perda do prêmio" : "Vencimento (virou pó) — prêmio é ganho", -qtd, 0, 0, real.Ganho);
     }
 
     private void Registrar(Realizacao r) => _r.Realizacoes.Add(r);

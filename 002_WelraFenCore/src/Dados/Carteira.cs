@@ -31,8 +31,12 @@ public sealed class Carteira : IDisposable
         // connection would keep the .hirpf file locked after Dispose.
         _cn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = caminho, Pooling = false }.ToString());
         _cn.Open();
-        Sql.Exec(_cn, "PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON;");
-        Migrar();
+        try
+        {
+            Sql.Exec(_cn, "PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON;");
+            Migrar();
+        }
+        catch { _cn.Dispose(); throw; }
     }
 
     public static Carteira Criar(string caminho, string nome, string cpf)
@@ -168,14 +172,15 @@ public sealed class Carteira : IDisposable
     {
         // The note header and all its operations are written in one transaction. If any insert
         // fails, the rollback leaves the previous version of the note intact rather than half of
-        // it.
+        // it. A new note that is rolled back drops the id it was given, so a retry inserts it again.
+        var nova = n.Id == 0;
         Sql.Exec(_cn, "BEGIN");
         try
         {
             SalvarNotaInterno(n);
             Sql.Exec(_cn, "COMMIT");
         }
-        catch { Sql.Exec(_cn, "ROLLBACK"); throw; }
+        catch { Sql.Exec(_cn, "ROLLBACK"); if (nova) n.Id = 0; throw; }
         return n.Id;
     }
 
@@ -450,7 +455,7 @@ public sealed class Carteira : IDisposable
         Sql.Exec(_cn, "PRAGMA wal_checkpoint(FULL);");
         // The destination connection is unpooled and disposed at the end of the method, so the
         // backup file is released as soon as the copy finishes.
-        using var dest = new SqliteConnection("Data Source=" + destino + ";Pooling=False");
+        using var dest = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = destino, Pooling = false }.ToString());
         dest.Open();
         // BackupDatabase copies through SQLite's own page-level backup, which gives a consistent
         // snapshot even while this connection stays open.
