@@ -17,6 +17,43 @@ public class JanelaTests
     [InlineData("11111111111", false)]
     public void CpfValido(string cpf, bool valido) => Assert.Equal(valido, CarteirasForm.CpfValido(cpf));
 
+    [Fact]
+    public void FormularioQueNaoSalvaDeixaOObjetoComoEstava()
+    {
+        var n = new Nota { Corretora = "XP", Emolumentos = 1m };
+        using var f = new FormularioDialog("Nota")
+            .Texto("Corretora", () => n.Corretora, v => n.Corretora = v)
+            .Decimal("Emolumentos", () => n.Emolumentos, v => n.Emolumentos = v ?? 0)
+            .Decimal("Corretagem", () => n.Corretagem, v => n.Corretagem = v ?? 0);
+        f.Validar = () => "Recusado.";
+        // Primeiro a validação da tela recusa; depois o último campo é inválido; por fim, Cancelar.
+        var passos = new Queue<string[]>([["Clear", "2,00", "3,00"], ["Clear", "2,00", "abc"]]);
+        // Um timer fecha as mensagens de erro; o outro preenche e clica, e fica parado enquanto a mensagem está aberta.
+        var avisos = new System.Windows.Forms.Timer { Interval = 50 };
+        avisos.Tick += (_, _) => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "WelraFen Invest")?.Close();
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (!f.Visible) return;
+            var botao = passos.Count == 0 ? "Cancelar" : "Salvar";
+            if (passos.Count == 0) timer.Stop();
+            else
+            {
+                var caixas = Todos(f).OfType<CaixaArredondada>().ToList();
+                var textos = passos.Dequeue();
+                for (var i = 0; i < textos.Length; i++) caixas[i].Text = textos[i];
+            }
+            Todos(f).OfType<Button>().First(b => b.Text.StartsWith(botao)).PerformClick();
+        };
+        avisos.Start();
+        timer.Start();
+
+        Assert.Equal(DialogResult.Cancel, f.ShowDialog());
+        avisos.Stop();
+        Assert.Empty(passos);
+        Assert.Equal(("XP", 1m, 0m), (n.Corretora, n.Emolumentos, n.Corretagem));
+    }
+
     static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(f => new[] { f }.Concat(Todos(f)));
 
     [Fact]
@@ -41,6 +78,7 @@ public class JanelaTests
 
         Assert.Equal("painel", janela.Atual);
         Assert.Contains(Todos(janela).OfType<Label>(), l => l.Text.StartsWith("DARF a pagar") && l.Text.Contains("04/2024"));
+        var cartao = Todos(janela).OfType<Label>().First(l => l.Text == "DARFs em aberto");
         var esperado = new Dictionary<string, int>
         {
             ["painel"] = 2, ["importar"] = 0, ["notas"] = 1, ["operacoes"] = 3, ["carteira"] = 1, ["imposto"] = 1, ["declaracao"] = 1,
@@ -53,6 +91,7 @@ public class JanelaTests
             var grade = Todos(janela).OfType<DataGridView>().First(g => g.Visible);
             Assert.True(linhas == grade.Rows.Count, $"{chave}: {grade.Rows.Count} linha(s), esperava {linhas}");
         }
+        Assert.True(cartao.IsDisposed);   // o painel refeito descarta os cartões antigos
         janela.Mostrar("ativos", "VALE3");
         var ativos = Todos(janela).OfType<DataGridView>().First(g => g.Visible);
         Assert.Equal("VALE3", ativos.CurrentRow.Cells["Ticker"].Value);
@@ -85,6 +124,25 @@ public class JanelaTests
         Todos(janela).OfType<TelaImportar>().Single().KeyDown += (_, e) => recebida = e.KeyData;
         typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(janela, [new KeyEventArgs(Keys.Control | Keys.S)]);
         Assert.Equal(Keys.Control | Keys.S, recebida);
+
+        // Planejador: o preço digitado com ponto decimal vale 10,50, não 105.
+        string? simulacao = null;
+        var planejador = new System.Windows.Forms.Timer { Interval = 50 };
+        planejador.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<PlanejadorDialog>().FirstOrDefault() is not { } p) return;
+            planejador.Stop();
+            var caixas = Todos(p).OfType<CaixaArredondada>().ToList();
+            caixas[0].Text = "100";
+            caixas[1].Text = "10.5";
+            simulacao = Todos(p).OfType<Label>().First(l => l.Text.StartsWith("Receita da venda")).Text;
+            p.Close();
+        };
+        janela.Mostrar("painel");
+        planejador.Start();
+        Todos(janela).OfType<DataGridView>().First(g => g.Visible).ContextMenuStrip.Items.Cast<ToolStripItem>()
+            .First(i => i.Text.StartsWith("Planejar venda")).PerformClick();
+        Assert.Contains("1.050,00", simulacao);
 
         // Por último e sem processar mensagens: com a base vazia, a tela ofereceria o download.
         janela.Mostrar("base");

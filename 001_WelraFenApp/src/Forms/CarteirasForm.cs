@@ -112,7 +112,7 @@ public sealed class CarteirasForm : Form
     {
         var nome = "";
         var cpf = "";
-        var d = new FormularioDialog("Nova carteira", "Uma carteira por investidor (CPF). Os dados ficam em C:\\WelraFen\\carteiras.")
+        using var d = new FormularioDialog("Nova carteira", "Uma carteira por investidor (CPF). Os dados ficam em C:\\WelraFen\\carteiras.")
             .Texto("Nome do investidor", () => nome, v => nome = v)
             .Texto("CPF", () => cpf, v => cpf = v, dica: "Também é usado para abrir notas em PDF protegidas por senha.");
         // The CPF is checked as digits only, so punctuation such as 123.456.789-09 is accepted.

@@ -145,7 +145,7 @@ public sealed class AgendaDarfDialog : Form
         var pago = _s.Carteira.DarfsPagos().FirstOrDefault(x => x.Competencia == m.Competencia) ??
             new DarfPago { Competencia = m.Competencia, DataPagamento = DateTime.Today, ValorPrincipal = m.ValorDarf };
 
-        var f = new FormularioDialog($"Pagamento do DARF {m.Competencia}",
+        using var f = new FormularioDialog($"Pagamento do DARF {m.Competencia}",
             "Registre o que foi pago — serve para controle e para a declaração.")
             .Data("Data do pagamento", () => pago.DataPagamento, v => pago.DataPagamento = v!.Value)
             .Decimal("Principal", () => pago.ValorPrincipal, v => pago.ValorPrincipal = v ?? 0)

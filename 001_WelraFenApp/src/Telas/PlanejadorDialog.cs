@@ -14,6 +14,7 @@ public sealed class PlanejadorDialog : Form
     private readonly Sessao _s;
     private readonly decimal _vendidoMes, _prejuizoComum;
     private readonly int _ano, _mes;
+    private string? _precoAuto;
 
     private readonly ComboArredondado _ativo = new() { Height = 40 };
     private readonly CaixaArredondada _qtd = new(false) { Height = 40 };
@@ -127,19 +128,23 @@ public sealed class PlanejadorDialog : Form
     {
         if (_ativo.SelectedItem is not Item it) return;
         var fech = _s.Ref.Fechamento(it.P.Ticker, DateTime.Today);
-        // The closing price is used only when the price box is blank. A price the user typed is
-        // kept when the asset changes, and a missing or zero closing price leaves the box empty.
-        if (fech is > 0 && string.IsNullOrWhiteSpace(_preco.Text))
-            _preco.Text = fech.Value.ToString("N2", Br);
+        // The closing price is used when the price box is blank or still holds the closing price
+        // filled in for the previous asset. A price the user typed is kept when the asset changes,
+        // and a missing or zero closing price leaves the box empty.
+        if (string.IsNullOrWhiteSpace(_preco.Text) || _preco.Text == _precoAuto)
+            _preco.Text = _precoAuto = fech is > 0 ? fech.Value.ToString("N2", Br) : "";
     }
 
     /// <summary>
-    /// Tries pt-BR first ("1.234,56") and falls back to invariant ("1234.56"). Any text that
-    /// neither culture can parse becomes 0, and Recalcular treats 0 as "no input" and does not
-    /// report an error.
+    /// Tries pt-BR first ("1.234,56") and falls back to invariant ("1234.56"). A dot with no comma
+    /// is read as pt-BR grouping only when three digits follow the last dot ("1.000"); otherwise
+    /// it is the decimal point ("10.5"). Any text that neither culture can parse becomes 0, and
+    /// Recalcular treats 0 as "no input" and does not report an error.
     /// </summary>
-    private static decimal Parse(string s) => decimal.TryParse((s ?? "").Trim(), NumberStyles.Any, Br, out var v) ? v
+    private static decimal Parse(string s) => !PontoDecimal((s ?? "").Trim()) && decimal.TryParse((s ?? "").Trim(), NumberStyles.Any, Br, out var v) ? v
         : decimal.TryParse((s ?? "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out v) ? v : 0m;
+
+    private static bool PontoDecimal(string s) => s.Contains('.') && !s.Contains(',') && s.Length - s.LastIndexOf('.') != 4;
 
     private void Recalcular()
     {

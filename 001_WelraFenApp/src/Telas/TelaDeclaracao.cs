@@ -171,7 +171,7 @@ public sealed class TelaDeclaracao : UserControl, ITela
         var pme = string.Join(", ", cfg.AcoesIsentasPme.OrderBy(x => x));
         var feriados = string.Join(", ", cfg.FeriadosMunicipais.OrderBy(x => x).Select(d => d.ToString("yyyy-MM-dd")));
         DateTime? limite = cfg.PmeLimiteVenda;
-        var dlg = new FormularioDialog("Ajustes do contribuinte",
+        using var dlg = new FormularioDialog("Ajustes do contribuinte",
                 "Opções usadas na apuração. Preencha só se for o seu caso — em branco, não mudam nada.")
             .Texto("Ações de PME isentas", () => pme, v => pme = v,
                 dica: "Tickers separados por vírgula (ex.: AGRO3, CRDE3). Ganho isento na venda — Lei 13.043/2014.")

@@ -374,7 +374,7 @@ public sealed class TelaImposto : UserControl, ITela
             };
             grade.Controls.Add(copiar);
         }
-        Linha("", codigo);
+        Linha("Código da receita", codigo);
         Linha("Período de apuração (mês)", $"{mes:00}/{ano}");
         Linha("Valor do principal", principal.ToString("N2", new System.Globalization.CultureInfo("pt-BR")));
         grade.Controls.Add(new Label { Text = "Vencimento (original)", AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = Sub, Margin = new Padding(0, 9, 8, 6) });
@@ -431,13 +431,13 @@ public sealed class TelaImposto : UserControl, ITela
         if (m is null || m.ValorDarf <= 0) { UiTheme.Info(this, "Selecione um mês com DARF."); return; }
         var p = _pagos.FirstOrDefault(x => x.Competencia == m.Competencia) ??
                 new DarfPago { Competencia = m.Competencia, DataPagamento = DateTime.Today, ValorPrincipal = m.ValorDarf };
-        if (new FormularioDialog("Pagamento do DARF " + m.Competencia,
+        using var f = new FormularioDialog("Pagamento do DARF " + m.Competencia,
                 "Registre o que foi pago — serve para controle e para a declaração.")
             .Data("Data do pagamento", () => p.DataPagamento, v => p.DataPagamento = v!.Value)
             .Decimal("Principal", () => p.ValorPrincipal, v => p.ValorPrincipal = v ?? 0)
             .Decimal("Multa", () => p.Multa, v => p.Multa = v ?? 0)
-            .Decimal("Juros", () => p.Juros, v => p.Juros = v ?? 0)
-            .ShowDialog(this) != DialogResult.OK) return;
+            .Decimal("Juros", () => p.Juros, v => p.Juros = v ?? 0);
+        if (f.ShowDialog(this) != DialogResult.OK) return;
         _s.Carteira.SalvarDarfPago(p);
         Atualizar();
     }
@@ -447,9 +447,10 @@ public sealed class TelaImposto : UserControl, ITela
         var m = MesSelecionado();
         if (m is null || m.ValorDarf <= 0) { UiTheme.Info(this, "Selecione um mês com DARF."); return; }
         DateTime? pag = DateTime.Today;
-        if (new FormularioDialog("DARF em atraso",
+        using var f = new FormularioDialog("DARF em atraso",
                 $"Vencimento: {m.VencimentoDarf:dd/MM/yyyy}. Multa 0,33%/dia (máx. 20%) + juros Selic acumulada + 1%.")
-            .Data("Data em que vai pagar", () => pag, v => pag = v).ShowDialog(this) != DialogResult.OK || pag is null) return;
+            .Data("Data em que vai pagar", () => pag, v => pag = v);
+        if (f.ShowDialog(this) != DialogResult.OK || pag is null) return;
         try
         {
             Cursor = Cursors.WaitCursor;

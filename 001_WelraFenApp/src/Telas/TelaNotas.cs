@@ -43,7 +43,7 @@ public sealed class TelaNotas : TelaLista
         var n = ((Linha)item).N;
         // The note's fields are edited in place through the getter/setter pairs and are saved only
         // when the dialog returns OK.
-        var f = new FormularioDialog($"Nota {n.Numero} — {n.DataPregao:dd/MM/yyyy}", "Corrija taxas lidas errado. Os custos são rateados de novo entre as operações ao salvar.");
+        using var f = new FormularioDialog($"Nota {n.Numero} — {n.DataPregao:dd/MM/yyyy}", "Corrija taxas lidas errado. Os custos são rateados de novo entre as operações ao salvar.");
         f.Texto("Corretora", () => n.Corretora, v => n.Corretora = v);
         // A cleared fee field becomes zero, while the two IRRF fields below keep null, which the
         // labels show means "calculate".

@@ -72,7 +72,7 @@ public sealed class TelaOperacoes : TelaLista, ITelaFocavel
         var liq = new Operacao { Data = DateTime.Today, Corretora = sel?.Corretora ?? UltimaCorretora(), Mercado = Mercado.Termo };
         var itens = abertos.Select(kv => (object)new FormularioDialog.ItemCombo(kv.Key,
             $"{kv.Key}  ({(kv.Value > 0 ? "comprado" : "vendido")} {Math.Abs(kv.Value):0.##})")).ToArray();
-        var f = new FormularioDialog("Liquidar termo por diferença",
+        using var f = new FormularioDialog("Liquidar termo por diferença",
             "Encerra uma posição a termo em aberto pela diferença de preço (liquidação financeira/antecipada). " +
             "Cria a operação de fechamento no mercado a termo; o resultado entra na ficha de mercado a termo (sem isenção de 20 mil).")
             .Combo("Posição a termo", itens,
@@ -105,7 +105,7 @@ public sealed class TelaOperacoes : TelaLista, ITelaFocavel
     private bool AssistenteSubscricao()
     {
         var o = new Operacao { Data = DateTime.Today, Lado = Lado.Compra, Mercado = Mercado.Vista, Corretora = UltimaCorretora() };
-        var f = new FormularioDialog("Assistente de subscrição",
+        using var f = new FormularioDialog("Assistente de subscrição",
             "Você exerceu direitos de subscrição e recebeu novas ações pagando o preço de subscrição. Isso entra como uma COMPRA das novas ações — o preço médio é recalculado automaticamente.")
             .Data("Data da subscrição", () => o.Data, v => o.Data = v!.Value)
             .Texto("Corretora", () => o.Corretora, v => o.Corretora = v!, true)
@@ -222,7 +222,7 @@ public sealed class TelaOperacoes : TelaLista, ITelaFocavel
     /// e o "Custos" pode ter o prêmio da opção (o cálculo de ações soma os dois no valor da posição).</summary>
     private bool Dialogo(Operacao o, string titulo)
     {
-        var f = new FormularioDialog(titulo, "Para exercício de opção, escolha o mercado \"Exercício\" e informe a opção exercida — o prêmio entra no custo/preço automaticamente.")
+        using var f = new FormularioDialog(titulo, "Para exercício de opção, escolha o mercado \"Exercício\" e informe a opção exercida — o prêmio entra no custo/preço automaticamente.")
             .Data("Data do pregão", () => o.Data, v => o.Data = v!.Value)
             .TextoCombo("Corretora", CorretorasConhecidas(), () => o.Corretora, v => o.Corretora = v, dica: "Mesma corretora casa day trade — escolha a já usada.")
             .Combo("Compra / Venda", new object[] { new FormularioDialog.ItemCombo(Lado.Compra, "Compra"), new FormularioDialog.ItemCombo(Lado.Venda, "Venda") },

@@ -61,7 +61,8 @@ public sealed class TelaPainel : UserControl, ITela
         var atual = _s.Meses.LastOrDefault();
         int ano = DateTime.Today.Year;
 
-        _cards.Controls.Clear();
+        // The old cards are disposed, which also takes them out of the panel.
+        while (_cards.Controls.Count > 0) _cards.Controls[0].Dispose();
         // Card colour runs from red when anything is overdue, to orange when something is only
         // open, to green when nothing is pending. Min is called only when comDarf is non-empty, so
         // it cannot throw on an empty list.

@@ -51,7 +51,7 @@ public sealed class TelaProventos : TelaLista
     private bool Dialogo(Provento p)
     {
         var ativos = S.Carteira.Ativos();
-        var f = new FormularioDialog("Provento", "JCP: informe o bruto e o IR retido (15%). Dividendos e rendimentos de FII: normalmente sem IR.")
+        using var f = new FormularioDialog("Provento", "JCP: informe o bruto e o IR retido (15%). Dividendos e rendimentos de FII: normalmente sem IR.")
             .Data("Data de pagamento", () => p.DataPagamento, v => p.DataPagamento = v!.Value)
             .Texto("Ticker", () => p.Ticker, v => p.Ticker = Tickers.Normalizar(v), true)
             .Enum("Tipo", () => p.Tipo, v => p.Tipo = v, t => t switch { TipoProvento.Jcp => "Juros sobre capital próprio", TipoProvento.RendimentoFii => "Rendimento de FII/Fiagro", TipoProvento.Dividendo => "Dividendos", TipoProvento.AluguelAcoes => "Aluguel de ações (BTC)", _ => "Outro" })

@@ -54,7 +54,7 @@ public sealed class TelaResultadosBmf : TelaLista
     {
         // Result amounts may be negative for losses; empty decimal fields become zero through
         // GetValueOrDefault.
-        var f = new FormularioDialog(titulo, null)
+        using var f = new FormularioDialog(titulo, null)
             .Data("Pregão", () => b.Data, v => b.Data = v!.Value)
             .Texto("Corretora", () => b.Corretora, v => b.Corretora = v)
             .Texto("Nº da nota", () => b.NotaNumero, v => b.NotaNumero = v, true)

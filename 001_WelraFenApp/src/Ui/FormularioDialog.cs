@@ -73,18 +73,22 @@ public sealed class FormularioDialog : Form
         /// Returns null on success; a non-null message blocks saving and moves focus to this field.
         /// </summary>
         public abstract string? Aplicar();   // valida e aplica ao objeto; mensagem de erro ou null
+        /// <summary>Writes back, through Set, the value Carregar read, undoing an Aplicar.</summary>
+        public abstract void Restaurar();
     }
 
     private sealed record CampoTexto(string Rotulo, Func<string?> Get, Action<string> Set, bool Maiusculas, string? Dica)
         : Campo(Rotulo, Dica)
     {
-        public override void Carregar() => ((CaixaArredondada)Controle).Text = Get() ?? "";
+        private string? _lido;
+        public override void Carregar() => ((CaixaArredondada)Controle).Text = (_lido = Get()) ?? "";
         public override string? Aplicar()
         {
             var v = ((CaixaArredondada)Controle).Text.Trim();
             Set(Maiusculas ? v.ToUpperInvariant() : v);
             return null;
         }
+        public override void Restaurar() => Set(_lido!);
     }
 
     private static readonly CultureInfo Br = new("pt-BR");
@@ -92,8 +96,10 @@ public sealed class FormularioDialog : Form
     private sealed record CampoDecimal(string Rotulo, Func<decimal?> Get, Action<decimal?> Set,
         int Casas, bool Opcional, string? Dica) : Campo(Rotulo, Dica)
     {
+        private decimal? _lido;
         public override void Carregar()
-            => ((CaixaArredondada)Controle).Text = Get() is decimal d ? d.ToString("N" + Casas, Br) : "";
+            => ((CaixaArredondada)Controle).Text = (_lido = Get()) is decimal d ? d.ToString("N" + Casas, Br) : "";
+        public override void Restaurar() => Set(_lido);
         public override string? Aplicar()
         {
             var texto = ((CaixaArredondada)Controle).Text.Trim();
@@ -114,8 +120,10 @@ public sealed class FormularioDialog : Form
     private sealed record CampoData(string Rotulo, Func<DateTime?> Get, Action<DateTime?> Set,
         bool Opcional, string? Dica) : Campo(Rotulo, Dica)
     {
+        private DateTime? _lido;
         public override void Carregar()
-            => ((CaixaArredondada)Controle).Text = Get() is DateTime d ? d.ToString("dd/MM/yyyy") : "";
+            => ((CaixaArredondada)Controle).Text = (_lido = Get()) is DateTime d ? d.ToString("dd/MM/yyyy") : "";
+        public override void Restaurar() => Set(_lido);
         public override string? Aplicar()
         {
             var texto = ((CaixaArredondada)Controle).Text.Trim();
@@ -143,6 +151,7 @@ public sealed class FormularioDialog : Form
     private sealed record CampoTextoCombo(string Rotulo, string[] Sugestoes, Func<string?> Get, Action<string> Set,
         bool Maiusculas, string? Dica) : Campo(Rotulo, Dica)
     {
+        private string? _lido;
         public override bool UsaCombo => true;
         public override void Carregar()
         {
@@ -154,8 +163,9 @@ public sealed class FormularioDialog : Form
             c.Combo.AutoCompleteSource = AutoCompleteSource.ListItems;
             c.Items.Clear();
             c.Items.AddRange(Sugestoes.Cast<object>().ToArray());
-            c.Combo.Text = Get() ?? "";
+            c.Combo.Text = (_lido = Get()) ?? "";
         }
+        public override void Restaurar() => Set(_lido!);
         public override string? Aplicar()
         {
             var v = ((ComboArredondado)Controle).Combo.Text.Trim();
@@ -167,13 +177,14 @@ public sealed class FormularioDialog : Form
     private sealed record CampoCombo(string Rotulo, object[] Itens, Func<object?> Get, Action<object?> Set, string? Dica)
         : Campo(Rotulo, Dica)
     {
+        private object? _lido;
         public override bool UsaCombo => true;
         public override void Carregar()
         {
             var c = (ComboArredondado)Controle;
             c.Items.Clear();
             c.Items.AddRange(Itens);
-            var cur = Get();
+            var cur = _lido = Get();
             // With no current value the first item is chosen; when cur matches nothing FindIndex
             // gives -1 and the next line falls back to the first item, so a non-empty list always
             // has a selection.
@@ -189,6 +200,7 @@ public sealed class FormularioDialog : Form
             Set(sel is ItemCombo ic ? ic.Valor : sel);
             return null;
         }
+        public override void Restaurar() => Set(_lido);
     }
 
     // ----------------- Montagem e ciclo de vida -----------------
@@ -322,18 +334,24 @@ public sealed class FormularioDialog : Form
 
     private void Salvar()
     {
-        // Fields are applied in order and stop at the first error, so earlier fields have already
-        // been written through Set while later ones keep their old values.
+        // Fields are applied in order and stop at the first error; the fields already written
+        // through Set then get back the values they were loaded with, so a failed save (and a
+        // cancel after it) leaves the bound objects as they were.
         foreach (var c in _campos)
         {
             var erro = c.Aplicar();
-            if (erro is not null) { UiTheme.Erro(this, erro); Focar(c); return; }
+            if (erro is not null) { Restaurar(c); UiTheme.Erro(this, erro); Focar(c); return; }
         }
         var validacao = Validar?.Invoke();
         // The screen-level check runs only after every field applied cleanly, so it sees the
         // values just entered; on failure the dialog stays open with no field refocused.
-        if (validacao is not null) { UiTheme.Erro(this, validacao); return; }
+        if (validacao is not null) { Restaurar(null); UiTheme.Erro(this, validacao); return; }
         DialogResult = DialogResult.OK;
         Close();
+    }
+
+    private void Restaurar(Campo? ate)
+    {
+        foreach (var c in _campos.TakeWhile(c => !ReferenceEquals(c, ate))) c.Restaurar();
     }
 }
